@@ -1,0 +1,9 @@
+namespace ObnoTec
+{
+    public enum DeviceKind
+    {
+        Comport,
+        Bluetooth,
+        Other,
+    }
+}

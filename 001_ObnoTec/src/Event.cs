@@ -1,0 +1,4 @@
+namespace ObnoTec
+{
+    public delegate void Handler<T>(object sender, Args<T> e);
+}

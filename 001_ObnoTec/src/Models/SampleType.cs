@@ -1,0 +1,52 @@
+namespace ObnoTec.Models
+{
+	[global::System.Flags]
+	public enum SampleType : ushort
+	{
+		/// <summary>
+		/// Placeholder used in error states
+		/// </summary>
+		None = 0,
+
+		/// <summary>
+		/// Work period or read during the work period
+		/// </summary>
+		Work = 0x0001,
+
+		/// <summary>
+		/// Rest period or read during the rest period
+		/// </summary>
+		Rest = 0x0002,
+
+		/// <summary>
+		/// Read during the rega mode
+		/// </summary>
+		Rega = 0x0004,
+
+		/// <summary>
+		/// Line read during work period
+		/// </summary>
+		Line = 0x0008,
+
+		/// <summary>
+		/// Special type to indicate a line break, 
+		/// can be used to delineate separate lines (periods)
+		/// </summary>
+		LineBreak = 0x0010,
+
+		WorkLine = 0x0008 | ((ushort)Work),
+		RestLine =
+			0x0008 | ((ushort)Rest),
+
+		EndLine =
+			0x0008 | 0x0020,
+		EndFinishLine =
+			0x0008 | 0x0040,
+		StartLine =
+			0x0008 | 0x0080,
+
+		Artifact = 0x0100,
+		Ignore =
+			0x0004 | 0x0100,
+	}
+}

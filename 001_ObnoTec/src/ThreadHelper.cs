@@ -1,0 +1,46 @@
+/*
+ * Starts background threads that run an action with an optional error callback, and aborts a
+ * thread through a reference that is then cleared.
+ */
+using System;
+using System.Threading;
+
+namespace ObnoTec {
+
+    public static class ThreadHelper {
+
+        public static Thread Start(Action action, Action<Exception> error = null, string name=null, 
+            ThreadPriority priority=ThreadPriority.Normal) {
+
+            if (action == null) throw new ArgumentNullException(nameof(action));
+
+            // Without an error callback, the exception is rethrown, and an unhandled exception on
+            // a thread ends the process. With a callback, it runs on the worker thread itself and
+            // also receives the ThreadAbortException raised by Abort.
+            var thread = new Thread(() => {
+                try {
+                    action();
+                } catch (Exception e) {
+                    if (error == null) throw;
+                    error(e);
+                }
+            });
+            // As a background thread it does not keep the process alive at exit.
+            thread.IsBackground = true;
+            thread.Priority = priority;
+            thread.Name = name;
+            thread.Start();
+            return thread;
+        }
+
+        public static void Abort(ref Thread thread)
+        {
+            if (thread != null) {
+                // Setting the ref to null clears the caller's own variable, so a second Abort call
+                // does nothing.
+                thread.Abort();
+                thread = null;
+            }
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace ObnoTec.Communication
+{
+    public class MouseReader : BaseReader
+    {
+        public MouseReader()
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace ObnoTec
+{
+    public enum ClientPacketType
+    {
+        Ping,
+        Authorize,
+        Action
+    }
+}

@@ -1,0 +1,9 @@
+using ObnoTec.Models;
+
+namespace ObnoTec
+{
+    public interface IPainTypeRepository : IRepository<PainType>
+    {
+        bool HasSessions(PainType painType);
+    }
+}
