@@ -10,7 +10,7 @@ namespace ObnoTec {
 
         public static void EnsureDirectory(string path)
         {
-            if (!Directory.Exists(path)) {
+            if (!string.IsNullOrEmpty(path) && !Directory.Exists(path)) {
                 EnsureDirectory(Path.GetDirectoryName(path));
                 Directory.CreateDirectory(path);
             }

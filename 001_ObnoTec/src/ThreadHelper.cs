@@ -16,7 +16,7 @@ namespace ObnoTec {
 
             // Without an error callback, the exception is rethrown, and an unhandled exception on
             // a thread ends the process. With a callback, it runs on the worker thread itself and
-            // also receives the ThreadAbortException raised by Abort.
+            // also receives the ThreadInterruptedException that Abort raises in a waiting thread.
             var thread = new Thread(() => {
                 try {
                     action();
@@ -38,7 +38,7 @@ namespace ObnoTec {
             if (thread != null) {
                 // Setting the ref to null clears the caller's own variable, so a second Abort call
                 // does nothing.
-                thread.Abort();
+                thread.Interrupt(); // Thread.Abort is not supported on .NET Core and later
                 thread = null;
             }
         }

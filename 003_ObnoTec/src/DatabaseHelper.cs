@@ -122,12 +122,12 @@ namespace ObnoTec
 		{
 			using (var transaction = dst.BeginTransaction())
 			{
-				var userIds = SyncTables(dst, src, UsersEqual, u => u.Id);
+				var userIds = SyncTables<User>(dst, src, UsersEqual, u => u.Id);
 				var conditionIds = SyncTables<Condition>(dst, src, (a, b) => a.Name == b.Name, c => c.Id);
 				var painTypeIds = SyncTables<PainType>(dst, src, (a, b) => a.Name == b.Name, p => p.Id);
-				var referrerIds = SyncTables(dst, src, ReferrersEqual, r => r.Id);
+				var referrerIds = SyncTables<Referrer>(dst, src, ReferrersEqual, r => r.Id);
 				IEnumerable<Patient> dstPatients = dst.QueryAll<Patient>();
-				var patientIds = SyncTables(dst, src, PatientsEqual, p => p.Id, p =>
+				var patientIds = SyncTables<Patient>(dst, src, PatientsEqual, p => p.Id, p =>
 				{
 					p.IsDefault = false;
 					if (dstPatients.Any(x => x.PatientId == p.PatientId))
@@ -192,6 +192,8 @@ namespace ObnoTec
 				var openDisplaySessionIds = SyncSessionTables<OpenDisplaySession>(dst, src, patientIds, userIds, conditionIds, painTypeIds);
 				var templatesSessionIds = SyncSessionTables<TemplatesSession>(dst, src, patientIds, userIds, conditionIds, painTypeIds);
 				var workRestSessionIds = SyncSessionTables<WorkRestSession>(dst, src, patientIds, userIds, conditionIds, painTypeIds);
+				var simplexSessionIds = SyncSessionTables<SimplexSession>(dst, src, patientIds, userIds, conditionIds, painTypeIds);
+				var ralveTroSessionIds = SyncSessionTables<RalveTroSession>(dst, src, patientIds, userIds, conditionIds, painTypeIds);
 
 				var mergedSessionIds = new Dictionary<long, long>[]
 				{
@@ -199,7 +201,9 @@ namespace ObnoTec
 					etsSessionIds,
 					templatesSessionIds,
 					workRestSessionIds,
-					deviceSessionIds
+					deviceSessionIds,
+					simplexSessionIds,
+					ralveTroSessionIds
 				};
 
 				SyncGameSessionTables<GameSession>(dst, src, patientIds, userIds);
@@ -256,7 +260,9 @@ namespace ObnoTec
 						GetSessionsByPatientId<EtsSession>(dst, i),
 						GetSessionsByPatientId<TemplatesSession>(dst, i),
 						GetSessionsByPatientId<WorkRestSession>(dst, i),
-						GetSessionsByPatientId<DeviceSession>(dst, i)
+						GetSessionsByPatientId<DeviceSession>(dst, i),
+						GetSessionsByPatientId<SimplexSession>(dst, i),
+						GetSessionsByPatientId<RalveTroSession>(dst, i)
 					}.SelectMany(x => x).OrderBy(s => s.Date).ToList();
 					for (var j = 1; j < sessions.Count; j++)
 					{

@@ -97,13 +97,13 @@ namespace ObnoTec
                     {
                         if (peak < value) peak = value;
                         if (minimum > value && value > 0) minimum = value;
-                        //Rest
-                        if ((type & SampleType.Rest) == SampleType.Rest)
+                        //Work
+                        if ((type & SampleType.Work) == SampleType.Work)
                         {
                             if (workPeak < value) workPeak = value;
                             if (workMinimum > value && value > 0) workMinimum = value;
                         }
-                        //Work
+                        //Rest
                         else
                         {
                             if (restPeak < value) restPeak = value;
@@ -118,7 +118,7 @@ namespace ObnoTec
                             lastValidTime = time;                            
                         if(time - lastValidTime > 1)
                         {
-                            if ((type & SampleType.Rest) == SampleType.Rest)
+                            if ((type & SampleType.Work) == SampleType.Work)
                             {
                                 workIntensities.Add(value);
                                 workAverage += value;

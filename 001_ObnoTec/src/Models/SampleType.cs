@@ -48,5 +48,31 @@ namespace ObnoTec.Models
 		Artifact = 0x0100,
 		Ignore =
 			0x0004 | 0x0100,
+
+		// Names the other parts use for the flags above
+		Normal = None,
+		MVC = Work,
+		EtsWork = 0x0800,
+		EtsRest = 0x1000,
+		Marker = Line,
+		SetValue = Line,
+		Gap = LineBreak,
+		Outlier = LineBreak,
+		IsBackgroundPadding = LineBreak,
+		End = 0x0020,
+		Finish = 0x0040,
+		Start = 0x0080,
+		MarkerStart = StartLine,
+		MarkerEnd = EndLine,
+		Flagged = Artifact,
+		Trough = Rega,
+		Peak = Rega,
+		RegaFlagsMask = Rega,
+
+		// Flags of their own
+		Impedance = 0x0200,
+		Disconnected = 0x0400,
+		EmgAbove = 0x2000,
+		EtsLimit = 0x4000,
 	}
 }

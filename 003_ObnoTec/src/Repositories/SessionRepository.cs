@@ -25,7 +25,7 @@ namespace ObnoTec.Repositories
     /// <returns>The collection of all sessions.</returns>
     public IEnumerable<Session> GetAllWithPatients()
     {
-      var all = new[] {
+      var all = new IEnumerable<Session>[] {
         GetAll<OpenDisplaySession>(),
         GetAll<EtsSession>(),
         GetAll<TemplatesSession>(),
@@ -49,7 +49,7 @@ namespace ObnoTec.Repositories
     /// <returns>The collection of all sessions for the given patient.</returns>
     public IEnumerable<Session> GetAllForPatient(long patientId)
     {
-      var all = new[] {
+      var all = new IEnumerable<Session>[] {
         GetAllByPatientId<OpenDisplaySession>(patientId),
         GetAllByPatientId<EtsSession>(patientId),
         GetAllByPatientId<TemplatesSession>(patientId),
@@ -117,7 +117,7 @@ namespace ObnoTec.Repositories
     /// <returns>Condition ID if found; otherwise, default condition.</returns>
     public long GetDefaultConditionId(long patientId)
     {
-      var sessions = new[] {
+      var sessions = new Session[] {
         GetLastByPatientId<OpenDisplaySession>(patientId),
         GetLastByPatientId<EtsSession>(patientId),
         GetLastByPatientId<TemplatesSession>(patientId),

@@ -1,0 +1,9 @@
+using ObnoTec.Models;
+
+namespace ObnoTec
+{
+    public interface IReferrerRepository : IRepository<Referrer>
+    {
+        bool HasProgressReport(Referrer referrer);
+    }
+}

@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+using ObnoTec.Models;
+
+namespace ObnoTec
+{
+    public interface IUserRepository : IRepository<User>
+    {
+        bool HasAny();
+
+        User GetByLogin(string login);
+
+        IEnumerable<User> GetAllWithDeleted();
+    }
+}
