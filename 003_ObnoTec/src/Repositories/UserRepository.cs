@@ -32,7 +32,7 @@ namespace ObnoTec.Repositories
         var users = GetAllWithDeleted();
         login = login.Trim();
         foreach (var u in users) {
-          if ((u.Password != null || u.PasswordPbkdf2 != null) && string.Equals(u.Login.Trim(), login, StringComparison.OrdinalIgnoreCase)) {
+          if ((!string.IsNullOrEmpty(u.Password) || !string.IsNullOrEmpty(u.PasswordPbkdf2)) && string.Equals(u.Login.Trim(), login, StringComparison.OrdinalIgnoreCase)) {
             user = u;
             break;
           }

@@ -47,7 +47,7 @@ namespace ObnoTec.Models.Sessions
 			Channel1.CalculateStatistics(graph.Channel1Emg, graph.Stim1);
 			Channel2.CalculateStatistics(graph.Channel2Emg, graph.Stim2);
 
-			AverageTargetThreshold = this.Graph.Channel1Threshold.GetAverageThreshold(TotalTime.TotalSeconds);
+			AverageTargetThreshold = graph.Channel1Threshold.GetAverageThreshold(TotalTime.TotalSeconds);
 
 			if (graph.Channel1Emg != null && graph.Channel1Emg.Length > 0)
 			{
