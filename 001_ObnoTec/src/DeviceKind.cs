@@ -5,5 +5,8 @@ namespace ObnoTec
         Comport,
         Bluetooth,
         Other,
+
+        BtClassic = Bluetooth,
+        Mouse = Other,
     }
 }

@@ -47,5 +47,51 @@ namespace ObnoTec
 		//User-added types
 		UsbStick = 10001,
 		EmgSimulator = 10002,
+
+		// Types named only by the communication part
+		BMR = 32,
+		Nano = 33,
+		ProComfort = 34,
+		DuplexLite = 35,
+		Venus = 36,
+		Demo = 10003,
+
+		// Names the communication part uses for the types above. The old, non-Pro types must stay
+		// below MyoPlusPro, the Pro types at or above it.
+		None = Unknown,
+		UNDEFINED = Unknown,
+		NotConnected = Unknown,
+		ETSClassic = Ets,
+		SimplexOld = SimplexLegacy,
+		Coach = SineBravo,
+		CoachOld = DuoBravo,
+		ETSLite = Neurotech,
+		AlphaTriple = Alpha2E,
+		Myo2 = MyoPlus,
+		Bravo = MyoPlus2,
+		Alpha = MyoPlus4,
+		BravoPlus = MyoPlus4Sports,
+		MyoPlusPro = MyoPlus1Pro,
+		BravoPlusPro = MyoPlus2Pro,
+		AlphaPlusPro = MyoPlus4Pro,
+		MyoPlusPro50Hz = MyoPlusProSM,
+		BravoPlusPro2 = MyoPlusPro2SM,
+		AlphaPlusPro2 = MyoPlusPro4SM,
+		PelvicPro = MyoPlus2A,
+		PelvicPro2 = MyoPlus4A,
+		ETSPro3 = YarlapDeux,
+		Kegel8Classic = MultiTone,
+		BravoPlusETSPro = IntelectETS1,
+		BravoPlusETSPro2 = IntelectETS2,
+		AlphaPlusETSPro = IntelectETS4,
+		[ObnoTec.Common.Attributes.ShowBluetoothIcon]
+		DeNovoPro = Dnv4Pro,
+		Garritia = EmgCoach,
+		LanmetraThree = Peritone,
+		Kegel8Pro = EmgCoachPro,
+		LanmetraThreePro = PeritonePro,
+		Simulator = EmgSimulator,
+		Simulation = EmgSimulator,
+		Mouse = EmgSimulator,
 	}
 }

@@ -35,7 +35,17 @@ namespace ObnoTec.Communication
 
         public static bool IsBluetoothAvailable()
         {
-            return BluetoothRadio.Default != null;
+            // On Linux a failed radio lookup leaves its own synchronization context on the thread,
+            // which would hang the caller's later awaits: put the caller's back
+            var context = SynchronizationContext.Current;
+            try
+            {
+                return BluetoothRadio.Default != null;
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(context);
+            }
         }
 
         public static async Task<(string name, ulong address)[]> GetDevicesAsync(int msTimeout = -1, CancellationToken token = default)
@@ -202,14 +212,12 @@ namespace ObnoTec.Communication
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
-                AppDomain domain = null;
+                // Runs the scan in this process: .NET 10 has no second application domain
+                (string name, ulong address)[] result = null;
                 try
                 {
-                    domain = AppDomain.CreateDomain("BtScanExecution");
-
                     Task domainCallbackTask = Task.Run(() =>
                     {
-                        domain.DoCallBack(new CrossAppDomainDelegate(() =>
                         {
                             var results = Enumerable.Empty<(string name, ulong address)>().ToArray();
 
@@ -228,8 +236,8 @@ namespace ObnoTec.Communication
                             {
                                 // Ignore it, there is no BT radio
                             }
-                            AppDomain.CurrentDomain.SetData("Result", results);
-                        }));
+                            result = results;
+                        }
                     }, cancellationToken);
 
                     try
@@ -241,15 +249,11 @@ namespace ObnoTec.Communication
                     }
                     catch (OperationCanceledException) { }
 
-                    object result = domain.GetData("Result");
                     if (result == null) return Enumerable.Empty<(string name, ulong address)>().ToArray();
-                    var result_ = ((string name, ulong address)[])result;
-                    return result_.ToArray();
+                    return result.ToArray();
                 }
                 finally
                 {
-                    if (domain != null)
-                        AppDomain.Unload(domain);
                 }
             }
         }

@@ -136,7 +136,9 @@ namespace ObnoTec.Communication
     public enum ThresholdRatio
     {
         Threshold = 1,
-        Ratio = 0
+        Ratio = 0,
+        One = Ratio,
+        Two = Threshold,
     }
 
     public enum WideNarrow
@@ -262,6 +264,12 @@ namespace ObnoTec.Communication
         ReportStatistics,
         NoData,
         Sessions,
+
+        None = NoUsbStick,
+        HasUsbStick = NotConnected,
+        Off = NotConnected,
+        DailyStatistics = ReportStatistics,
+        DailyReport = ReportStatistics,
     }
 
     public enum CurrentPhaseType {
@@ -289,6 +297,10 @@ namespace ObnoTec.Communication
         OpenDisplay,
         FEts,
         UEts,
+        StimConEts,
+        StimConIEts,
+        StimConNEts,
+        StimConUEts,
         StimCon2 = 250,
         Ets2 = 251,
         Emg = 252,

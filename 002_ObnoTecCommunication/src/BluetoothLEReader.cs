@@ -32,7 +32,7 @@ namespace ObnoTec.Communication
         private readonly SemaphoreSlim _writeSemaphoreLv2;
         private readonly SemaphoreSlim _writeSemaphoreLv3;
         private readonly Windows.Foundation.TypedEventHandler<GattCharacteristic, GattValueChangedEventArgs> _chaRcv_OnValueChanged;
-        private readonly BluetoothLEDevice _bluetoothDevice;
+        private readonly Windows.Devices.Bluetooth.BluetoothLEDevice _bluetoothDevice;
         private readonly GattDeviceService _gattService;
 
         private DateTime _lastName;
@@ -43,7 +43,7 @@ namespace ObnoTec.Communication
         #region * constructor *
 
         public BluetoothLEReader(
-            BluetoothLEDevice device,
+            Windows.Devices.Bluetooth.BluetoothLEDevice device,
             GattDeviceService service,
             GattCharacteristic chaRcv,
             GattCharacteristic chaWrt,

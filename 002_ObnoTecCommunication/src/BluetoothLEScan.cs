@@ -44,7 +44,7 @@ namespace ObnoTec.Communication
             {
                 while (channel.TryRead(out var deviceId))
                 {
-                    var device = await BluetoothLEDevice.FromBluetoothAddressAsync(deviceId);
+                    var device = await Windows.Devices.Bluetooth.BluetoothLEDevice.FromBluetoothAddressAsync(deviceId);
                     if (device != null && !string.IsNullOrEmpty(device.Name))
                     {
                         _deviceCache[device.BluetoothAddress] = device.Name;

@@ -10,8 +10,6 @@
  */
 using ObnoTec.Common;
 using ObnoTec.Communication.Protocols;
-using ObnoTec.Communication.Protocols.Packet190v1;
-using ObnoTec.Communication.Protocols.Packet191v1;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -295,8 +293,8 @@ public class Device : NotifyPropertyChanged {
     /// </summary>
     public StatisticsCollector StatisticsCollector { get; private set; }
 
-    // We must have a lock on all the header files, DHeader and days
-    private object dailyLocker = new object();
+    // We must have a lock on all the header files, DHeader and days; the protocols hold the same one
+    private object dailyLocker = Protocol.dailyLocker;
     /// <summary>
     /// Read by InvokeReportProgress; InvokeReportComplete clears it together with completeCallback.
     /// </summary>
@@ -306,7 +304,9 @@ public class Device : NotifyPropertyChanged {
     // Called from the view model
     public IDisposable DownloadReport(Action<Dictionary<DateTime, DailyEntry>> callback, Action<int> progressCallback) {
         lock (dailyLocker) {
-            StatisticsCollector = StatisticsCollector.ForReport(callback, progressCallback);
+            completeCallback = callback;
+            this.progressCallback = progressCallback;
+            StatisticsCollector = StatisticsCollector.ForReport(InvokeReportComplete, InvokeReportProgress);
         }
 
         return new Disposer(CancelDownload);
@@ -661,6 +661,18 @@ public class Device : NotifyPropertyChanged {
     public bool HasFourChannels {
         get {
             return EmgChannels >= 4;
+        }
+    }
+
+    public bool IsSimplex {
+        get {
+            return Type == DeviceType.Simplex || Type == DeviceType.SimplexOld;
+        }
+    }
+
+    public bool IsSimplexPro {
+        get {
+            return Type == DeviceType.SimplexPro;
         }
     }
 
@@ -2124,6 +2136,13 @@ public class Device : NotifyPropertyChanged {
     public virtual string Description {
         // The base class returns null; derived classes may override it.
         get { return null; }
+    }
+
+    /// <summary>
+    /// Opens the connection to the unit; the kinds of device override it.
+    /// </summary>
+    public virtual IConnection Connect() {
+        throw new NotSupportedException();
     }
 
     public virtual void Connected() {

@@ -553,7 +553,7 @@ namespace ObnoTec.Communication
                     {
                         var bluetoothClassicDevices = await BluetoothClassicUtility.GetDevicesAsync(30000, cancellationToken).ConfigureAwait(false);
 
-                        classicDevices = bluetoothClassicDevices.Select(device => new BluetoothClassicDevice(device.Name, device.Address, cancellationToken)).ToList();
+                        classicDevices = bluetoothClassicDevices.Select(device => new BluetoothClassicDevice(device.name, device.address, cancellationToken)).ToList();
 
                         foreach (var device in classicDevices)
                         {
@@ -567,7 +567,7 @@ namespace ObnoTec.Communication
                         {
                             BluetoothLEScan.StartScan();
 
-                            leDevices = BluetoothLEScan.Devices.Select(x => new BluetoothLEDevice(x.name, x.address, cancellationToken)).ToList();
+                            leDevices = BluetoothLEScan.Devices.Select(x => new BluetoothLEDevice(x.Name, x.DeviceId, cancellationToken)).ToList();
 
                             foreach (var device in leDevices)
                             {

@@ -22,7 +22,7 @@ namespace ObnoTec.Communication.Devices
                         ? "0"
                         : x)
                 .Select(
-                    byte.Parse)
+                    x => byte.Parse(x, System.Globalization.NumberStyles.HexNumber))
                 .ToArray();
             this.token = token;
         }

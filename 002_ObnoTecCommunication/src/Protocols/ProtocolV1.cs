@@ -615,6 +615,11 @@ namespace ObnoTec.Communication.Protocols
 			return (ushort)(a | (((byte)b) << 8));
 		}
 
+		protected static ushort ReadShort(byte[] buffer, int offset)
+		{
+			return ReadShort(buffer, offset, true);
+		}
+
 		protected static uint ReadLong(byte[] buffer, int offset)
 		{
 			int a = buffer[offset];

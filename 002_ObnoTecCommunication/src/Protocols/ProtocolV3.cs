@@ -1,5 +1,4 @@
 using System;
-using ObnoTec.Communication.Enumerations;
 
 namespace ObnoTec.Communication.Protocols
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Text;
-using ObnoTec.Communication.Enumerations;
 
 namespace ObnoTec.Communication.Protocols
 {

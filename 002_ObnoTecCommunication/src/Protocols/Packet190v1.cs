@@ -1,0 +1,54 @@
+using System.Runtime.InteropServices;
+
+namespace ObnoTec.Communication.Protocols
+{
+    /// <summary>
+    /// RalveTro session packet: the layout of <see cref="Packet191v1"/> with the clinic name after
+    /// the session count.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct Packet190v1
+    {
+        public byte length;
+        public byte type;
+        public byte version;
+        public ushort index;
+        public ushort total;
+
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 24)]
+        public string clinicName;
+
+        public PatientData patient;
+        public SessionStatistics session;
+
+        public string ClinicName
+        {
+            get { return clinicName; }
+        }
+
+        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        public struct PatientData
+        {
+            public byte version;
+
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 24)]
+            public string name;
+
+            public ushort sessionCount;
+
+            public string Name
+            {
+                get { return name; }
+            }
+        }
+
+        /// <summary>
+        /// The session figures, laid out as in the DeNovo packet.
+        /// </summary>
+        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        public struct SessionStatistics
+        {
+            public Packet191v1.SessionStatistics statistics;
+        }
+    }
+}
