@@ -18,6 +18,7 @@ namespace ObnoTec.Communication
         private readonly Dictionary<DateTime, DailyEntry> entries = new Dictionary<DateTime, DailyEntry>();
         private bool active;
         private int firstPacket = -1, firstType = -1;
+        private DailyEntry pending;
 
         public DailyEntry CurrentEntry { get; private set; }
 
@@ -85,9 +86,8 @@ namespace ObnoTec.Communication
                 firstPacket = packet;
                 firstType = type;
             }
-            if (CurrentEntry != null && sessionCallback != null)
-                Deliver(sessionCallback, CurrentEntry);
-            CurrentEntry = new DailyEntry { Date = date, InitialPacket = packet };
+            Deliver();
+            pending = CurrentEntry = new DailyEntry { Date = date, InitialPacket = packet };
             entries.Add(date, CurrentEntry);
             return false;
         }
@@ -106,8 +106,7 @@ namespace ObnoTec.Communication
             active = false;
             if (reportCallback != null)
                 reportCallback(new Dictionary<DateTime, DailyEntry>(entries));
-            if (sessionCallback != null && CurrentEntry != null)
-                Deliver(sessionCallback, CurrentEntry);
+            Deliver();
         }
 
         /// <summary>
@@ -125,13 +124,17 @@ namespace ObnoTec.Communication
         public void Clear()
         {
             entries.Clear();
-            CurrentEntry = null;
+            CurrentEntry = pending = null;
             firstPacket = firstType = -1;
         }
 
-        private static void Deliver(Action<DailyEntry> callback, DailyEntry entry)
+        // A session collector hands on each entry once the next has begun, and the last on completion
+        private void Deliver()
         {
-            Execute.OnUIThread(() => callback(entry));
+            var entry = pending;
+            pending = null;
+            if (entry != null && sessionCallback != null)
+                Execute.OnUIThread(() => sessionCallback(entry));
         }
     }
 }
