@@ -1,8 +1,11 @@
-// Example: uses the data part as the application does. Usage: dotnet run --project example -- <folder>
+// Example: uses the data and device parts as the application does.
+// Usage: dotnet run --project example -- <folder> [<serial port>]
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using ObnoTec;
+using ObnoTec.Communication;
 using ObnoTec.Models;
 using ObnoTec.Models.Sessions;
 using ObnoTec.Repositories;
@@ -39,4 +42,16 @@ using (Database.Instance = DatabaseHelper.TryOpenDatabaseWithFallback(file, Cons
             $"peak {stats.Peak:0.0} uV, average {stats.Average:0.0} uV, median {stats.Median:0.0} uV, " +
             $"work average {stats.WorkAverage:0.0} uV, rest average {stats.RestAverage:0.0} uV");
     }
+}
+
+// With a serial port: stream from the unit on it for three seconds
+if (args.Length > 1)
+{
+    var manager = new DeviceManager(null);
+    manager.Device.EmgReceived += (time, emg1, emg2) => Console.WriteLine($"{time:HH:mm:ss.fff} EMG {emg1:0.00} uV, {emg2:0.00} uV");
+    manager.Start();
+    manager.ConnectToDevice(new ComportDevice(args[1], false));
+    Thread.Sleep(3000);
+    Console.WriteLine($"{manager.Device.Name}: {manager.Device.TotalPackets} packets, {manager.Device.ErrorPackets} bad");
+    manager.Stop();
 }

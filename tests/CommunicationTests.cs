@@ -13,27 +13,9 @@ using Xunit;
 
 public class CommunicationTests
 {
-    // A unit's packets, encoded from the values the tests give
-    internal static byte[] Packet(byte id, params byte[] data)
-    {
-        int size = data.Length;
-        return ProtocolHelper.CreatePacket2(id, data, ref size);
-    }
+    static byte[] Packet(byte id, params byte[] data) => UnitStandIn.Packet(id, data);
 
-    internal static byte[] Emg(double value)
-    {
-        ushort v = Sample.ConvertValue(value);
-        return new[] { (byte)(v & 0xFF), (byte)((v >> 8) + 1) };
-    }
-
-    internal static byte[] EmgPacket(byte id, double emg1, double emg2, byte status = 0x01, params byte[] rest)
-    {
-        var data = new List<byte> { status };
-        data.AddRange(Emg(emg1));
-        data.AddRange(Emg(emg2));
-        data.AddRange(rest);
-        return Packet(id, data.ToArray());
-    }
+    static byte[] EmgPacket(byte id, double emg1, double emg2, byte status = 0x01, params byte[] rest) => UnitStandIn.EmgPacket(id, emg1, emg2, status, rest);
 
     internal static byte[] StructPacket<T>(T packet) where T : struct
     {

@@ -35,12 +35,16 @@ namespace ObnoTec.Communication
 
         public static bool IsBluetoothAvailable()
         {
-            // On Linux a failed radio lookup leaves its own synchronization context on the thread,
-            // which would hang the caller's later awaits: put the caller's back
+            // On Linux a failed radio lookup throws and leaves its own synchronization context on
+            // the thread, which would hang the caller's later awaits: no radio, and the caller's back
             var context = SynchronizationContext.Current;
             try
             {
                 return BluetoothRadio.Default != null;
+            }
+            catch (AggregateException)
+            {
+                return false;
             }
             finally
             {

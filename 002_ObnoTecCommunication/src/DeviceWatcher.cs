@@ -15,6 +15,9 @@ namespace ObnoTec.Communication
         {
             this.manager = manager;
             manager.PropertyChanged += manager_PropertyChanged;
+            device = manager.Device;
+            if (device != null)
+                device.PropertyChanged += device_PropertyChanged;
         }
 
         private void manager_PropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -26,13 +29,13 @@ namespace ObnoTec.Communication
                 device = manager.Device;
                 if (device != null)
                     device.PropertyChanged += device_PropertyChanged;
-                DeviceChanged(device);
+                DeviceChanged?.Invoke(device);
             }
         }
 
         private void device_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            DevicePropertyChanged(e);
+            DevicePropertyChanged?.Invoke(e);
         }
 
         public void Dispose()
