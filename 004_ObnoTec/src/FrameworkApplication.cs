@@ -162,21 +162,23 @@ namespace ObnoTec
 
 				string data = e.ToString();
 				string state = GetApplicationState();
-				WebHelper.HttpPostAsync(Url + "SubmitError", new
-				{
-					Application = Title,
-					Version = FullVersion,
-					Data = state + Environment.NewLine + Environment.NewLine + data
-				});
 
 				if (!File.Exists(ErrorLogPath))
 					File.WriteAllText(ErrorLogPath, "");
 
 				string text = DateTime.Now + Environment.NewLine + data + Environment.NewLine + Environment.NewLine;
 				File.AppendAllText(ErrorLogPath, text);
+
+				WebHelper.HttpPostAsync(Url + "SubmitError", new
+				{
+					Application = Title,
+					Version = FullVersion,
+					Data = state + Environment.NewLine + Environment.NewLine + data
+				});
 			}
-			finally
+			catch
 			{
+				// Logging an error must not raise another one, e.g. when the error server is unreachable
 			}
 		}
 

@@ -41,7 +41,7 @@ namespace ObnoTec.Localization
 			{
 				// Only the calling thread's UI culture changes, and listeners are told only when
 				// the new culture actually differs.
-				if (value != Thread.CurrentThread.CurrentUICulture)
+				if (!value.Equals(Thread.CurrentThread.CurrentUICulture))
 				{
 					Thread.CurrentThread.CurrentUICulture = value;
 					OnLanguageChanged();

@@ -7,7 +7,7 @@ namespace ObnoTecServer
 	{
 		public static void RestartApplication()
 		{
-			ProcessStart.Start(Application.ResourceAssembly.Location);
+			ProcessStart.Start(System.Environment.ProcessPath);
 			System.Threading.Thread.Sleep(1000);
 			Application.Current.Shutdown();
 		}

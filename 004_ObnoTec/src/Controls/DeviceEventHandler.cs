@@ -1,0 +1,4 @@
+namespace ObnoTec.Controls
+{
+  public delegate void DeviceEventHandler(object sender, DeviceEventArgs e);
+}
