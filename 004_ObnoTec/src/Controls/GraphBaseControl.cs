@@ -39,18 +39,6 @@ namespace ObnoTec.Controls
         public GraphMarker Marker { get; set; }
     }
 
-    public class GraphIndicatorEventArgs : RoutedEventArgs
-    {
-        public GraphIndicatorEventArgs(GraphIndicator indicator, RoutedEvent eventID)
-            : base(eventID)
-        {
-            this.Indicator = indicator;
-        }
-
-        public GraphIndicator Indicator { get; set; }
-        public Point? StartPosition { get; set; }
-    }
-
     public class GraphBaseControl : Border, IDisposable
     {
         #region Fields
@@ -577,7 +565,7 @@ namespace ObnoTec.Controls
             {
                 try
                 {
-                    return new SkiaSharpGraph();
+                    return new Func<GraphBaseControl>(() => new SkiaSharpGraph())();
                 }
                 catch
                 {
@@ -589,7 +577,7 @@ namespace ObnoTec.Controls
             {
                 try
                 {
-                    return new SlimDxGraph();
+                    return new Func<GraphBaseControl>(() => new SlimDxGraph())();
                 }
                 catch
                 {
@@ -601,7 +589,7 @@ namespace ObnoTec.Controls
             {
                 try
                 {
-                    return new GdiGraph(false);
+                    return new Func<GraphBaseControl>(() => new GdiGraph(false))();
                 }
                 catch
                 {

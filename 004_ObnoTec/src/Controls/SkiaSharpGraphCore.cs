@@ -259,8 +259,8 @@ namespace ObnoTec.Controls {
 		// =====================================================================
 
 		private void ReleaseResources() {
+			// The shaders belong to SkiaShaderExtensions' cache, shared by every graph: forget, don't dispose
 			for (var i = 0; i < 4; i++) {
-				stimShaders[i]?.Dispose();
 				stimShaders[i] = null;
 			}
 			ClearAllChannelSegments();
@@ -295,7 +295,6 @@ namespace ObnoTec.Controls {
 			var stimColor = GetStimColor(index).ToColor();
 
 			if (stimShaders[index] == null || stimShaderColors[index] != stimColor) {
-				stimShaders[index]?.Dispose();
 				stimShaders[index] = null;
 				stimShaders[index] = SkiaShaderExtensions.StimPatternShader(new SKColor(stimColor.R, stimColor.G, stimColor.B, stimColor.A));
 				stimShaderColors[index] = stimColor;
@@ -595,7 +594,6 @@ namespace ObnoTec.Controls {
 
 				for (var i = 0; i < 4; i++) {
 					stimBuffers[i]?.Dispose();
-					stimShaders[i]?.Dispose();
 				}
 
 				bgPaint?.Dispose();

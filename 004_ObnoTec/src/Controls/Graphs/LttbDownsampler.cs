@@ -86,16 +86,8 @@ namespace ObnoTec.Controls.Graphs {
                 var downsampledSegment = DownsampleSegment(data, start, end,
                     Math.Min(allocatedPoints, segmentLength));
 
-                // Don't duplicate boundary points between segments
-                if (i == 0) {
-                    result.AddRange(downsampledSegment);
-                }
-                else if (downsampledSegment.Count > 0) {
-                    // Add all but the first point of the segment
-                    for (int j = 1; j < downsampledSegment.Count; ++j) {
-                        result.Add(downsampledSegment[j]);
-                    }
-                }
+                // Segments share no points, so each keeps its first: the sample at the type transition
+                result.AddRange(downsampledSegment);
             }
 
             return result;
