@@ -212,6 +212,8 @@ public class CommunicationTests
         var le = new BluetoothLEDevice("RalveTro-x9", 0x001122334466, default);
         Assert.Equal((DeviceType.RalveTro, "X9", null), (le.DeviceType, le.VmlId, le.Version));
         Assert.Equal(DeviceType.UNDEFINED, new BluetoothLEDevice("Speaker", 1, default).DeviceType);
-        Assert.Single(ObnoTec.Common.Reflection.AttributeHelper.GetAttributesFromEnumValue<ObnoTec.Common.Attributes.ShowBluetoothIconAttribute>(le.DeviceType));
+        foreach (var type in new[] { le.DeviceType, DeviceType.Dnv4Pro })   // the alias DeNovoPro keeps the icon
+            Assert.Single(ObnoTec.Common.Reflection.AttributeHelper.GetAttributesFromEnumValue<ObnoTec.Common.Attributes.ShowBluetoothIconAttribute>(type));
+        Assert.Equal("DeNovo4 Pro", DeviceTypeUtility.GetDeviceName(DeviceType.Dnv4Pro));
     }
 }
