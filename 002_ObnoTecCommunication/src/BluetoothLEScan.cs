@@ -88,9 +88,9 @@ namespace ObnoTec.Communication
                 try
                 {
                     bool osVersionLowerThanWindows8 = false;
-                    if (Environment.OSVersion.Version.Major < 6 || (Environment.OSVersion.Version.Major == 6 && Environment.OSVersion.Version.Minor < 2))
+                    if (!OperatingSystem.IsWindows() || Environment.OSVersion.Version.Major < 6 || (Environment.OSVersion.Version.Major == 6 && Environment.OSVersion.Version.Minor < 2))
                     {
-                        // Running on Windows 7 or lower, won't have WinRT.
+                        // Not Windows, or Windows 7 or lower: no WinRT (touching it off Windows crashes the process later).
                         osVersionLowerThanWindows8 = true;
                         if (!_isBluetoothAvailable.HasValue)
                             _isBluetoothAvailable = false;
