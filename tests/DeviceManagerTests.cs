@@ -104,14 +104,14 @@ public sealed class DeviceManagerTests : IDisposable
         var times = new List<DateTime>();
         manager.Device.EmgReceived += (t, a, b) => { lock (times) times.Add(t); };
         manager.Start();
-        manager.ConnectToDevice(new MouseDevice(() => 0.25, () => 0.5, default, 20));
+        manager.ConnectToDevice(new MouseDevice(() => 0.25, () => 0.5, default, 40));
         Assert.True(SpinWait.SpinUntil(() => { lock (times) return times.Count >= 21; }, 5000));
         Assert.Equal(DeviceType.Mouse, manager.Device.Type);
         Assert.Equal((100.0, 200.0), (manager.Device.Channel1, manager.Device.Channel2));
         lock (times)
         {
-            var seconds = (times[20] - times[0]).TotalSeconds;
-            Assert.InRange(seconds, 0.8, 1.5);    // 20 a second
+            var gaps = times.Zip(times.Skip(1), (a, b) => (b - a).TotalMilliseconds).OrderBy(g => g).ToList();
+            Assert.InRange(gaps[gaps.Count / 2], 20, 35);    // 40 a second, not the default 16
         }
     }
 
