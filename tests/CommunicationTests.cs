@@ -162,7 +162,7 @@ public class CommunicationTests
         var seen = new List<string>();
         device.OnRalveTroSession += (i, n, clinic, patient, session) => seen.Add($"R{i}/{n} {clinic} {patient.Name} {session.statistics.ets_score}");
         device.OnDeNovoSession += (i, n, patient, session) => seen.Add($"D{i}/{n} {patient.Name} {session.SessionTimestamp:yyyy-MM-dd}");
-        var ralveTro = new Packet190v1 { type = 190, version = 1, index = 1, total = 3, clinicName = "Clinic", patient = new Packet190v1.PatientData { name = "Ann" } };
+        var ralveTro = new Packet190v1 { type = 190, version = 1, index = 1, total = 3, clinicName = "Clinic", patient = new Packet190v1.PatientData { data = new Packet191v1.PatientData { name = "Ann" } } };
         ralveTro.session.statistics.ets_score = 77;
         var deNovo = new Packet191v1 { type = 191, version = 1, index = 2, total = 3, patient = new Packet191v1.PatientData { name = "Bob" } };
         deNovo.session.sessionTimestamp = (int)new DateTimeOffset(2026, 5, 4, 0, 0, 0, TimeSpan.Zero).ToUnixTimeSeconds();

@@ -4,7 +4,7 @@ namespace ObnoTec.Communication.Protocols
 {
     /// <summary>
     /// RalveTro session packet: the layout of <see cref="Packet191v1"/> with the clinic name after
-    /// the session count.
+    /// the session index and total.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct Packet190v1
@@ -26,19 +26,17 @@ namespace ObnoTec.Communication.Protocols
             get { return clinicName; }
         }
 
+        /// <summary>
+        /// The patient, laid out as in the DeNovo packet.
+        /// </summary>
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
         public struct PatientData
         {
-            public byte version;
-
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 24)]
-            public string name;
-
-            public ushort sessionCount;
+            public Packet191v1.PatientData data;
 
             public string Name
             {
-                get { return name; }
+                get { return data.Name; }
             }
         }
 
