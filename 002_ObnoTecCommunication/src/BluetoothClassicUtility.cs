@@ -218,47 +218,39 @@ namespace ObnoTec.Communication
 
                 // Runs the scan in this process: .NET 10 has no second application domain
                 (string name, ulong address)[] result = null;
-                try
+                Task scanTask = Task.Run(() =>
                 {
-                    Task domainCallbackTask = Task.Run(() =>
-                    {
-                        {
-                            var results = Enumerable.Empty<(string name, ulong address)>().ToArray();
-
-                            try
-                            {
-                                using (var client = new BluetoothClient())
-                                {
-                                    results = client
-                                        .DiscoverDevices()
-                                        .Where(x => (int)x.ClassOfDevice.Device == 0x900)
-                                        .Select(x => (x.DeviceName, x.DeviceAddress.ToUInt64()))
-                                        .ToArray();
-                                }
-                            }
-                            catch (System.PlatformNotSupportedException)
-                            {
-                                // Ignore it, there is no BT radio
-                            }
-                            result = results;
-                        }
-                    }, cancellationToken);
+                    var results = Enumerable.Empty<(string name, ulong address)>().ToArray();
 
                     try
                     {
-                        await Task.WhenAny(
-                            Task.Delay(msTimeout, cancellationToken),
-                            domainCallbackTask
-                        ).ConfigureAwait(false);
+                        using (var client = new BluetoothClient())
+                        {
+                            results = client
+                                .DiscoverDevices()
+                                .Where(x => (int)x.ClassOfDevice.Device == 0x900)
+                                .Select(x => (x.DeviceName, x.DeviceAddress.ToUInt64()))
+                                .ToArray();
+                        }
                     }
-                    catch (OperationCanceledException) { }
+                    catch (System.PlatformNotSupportedException)
+                    {
+                        // Ignore it, there is no BT radio
+                    }
+                    result = results;
+                }, cancellationToken);
 
-                    if (result == null) return Enumerable.Empty<(string name, ulong address)>().ToArray();
-                    return result.ToArray();
-                }
-                finally
+                try
                 {
+                    await Task.WhenAny(
+                        Task.Delay(msTimeout, cancellationToken),
+                        scanTask
+                    ).ConfigureAwait(false);
                 }
+                catch (OperationCanceledException) { }
+
+                if (result == null) return Enumerable.Empty<(string name, ulong address)>().ToArray();
+                return result.ToArray();
             }
         }
 

@@ -26,13 +26,11 @@ namespace ObnoTec.Controls.Graphs
         {
         }
 
+        /// <summary>
+        /// Holds no surface, so there is nothing to release.
+        /// </summary>
         public void Dispose()
         {
-            PaintSurface = null;
-            SurfaceReady = null;
-            SurfaceLost = null;
-            MyMouseDown = MyMouseUp = MyMouseMove = null;
-            MyMouseLeave = null;
         }
     }
 }
