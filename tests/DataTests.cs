@@ -90,6 +90,48 @@ public class DataTests : IDisposable
     }
 
     [Fact]
+    public void PasswordDatabaseKeepsWhatItsFirstRunWrote()
+    {
+        SecureConfigurationManager.DatabasePassword = "secret";
+        var file = NewDatabase(password: "secret");
+        using (Database.Instance = DatabaseHelper.TryOpenDatabaseWithFallback(file))
+            new PatientRepository().Add(new Patient { PatientId = "9", FirstName = "Zed" });
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        Database.Instance = DatabaseHelper.TryOpenDatabaseWithFallback(file);
+        Assert.Contains(new PatientRepository().GetAll(), p => p.FirstName == "Zed");
+    }
+
+    [Fact]
+    public void PasswordDatabaseUpgradesWithItsData()
+    {
+        SecureConfigurationManager.DatabasePassword = "secret";
+        using var db = DatabaseHelper.TryOpenDatabaseWithFallback(NewDatabase(password: "secret"));
+        db.Insert(new User { Login = "ann", Password = "x", Name = "Ann" });
+        db.SetDatabaseVersion("5.0.119");
+        DatabaseHelper.CheckDatabaseVersion(db);
+        Assert.Equal(Database.Version, db.GetDatabaseVersion());
+        Assert.Equal("Ann", db.QueryAll<User>().Single().Name);
+    }
+
+    [Fact]
+    public void SQLCipher4FileOpensWithItsPassword()
+    {
+        var file = Path.Combine(folder, "cipher4.db");
+        using (var connection = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source=file:{file}?cipher=sqlcipher&legacy=4;Password=pw4"))
+        {
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = "CREATE TABLE t (x text); INSERT INTO t VALUES ('sqlcipher')";
+            command.ExecuteNonQuery();
+        }
+        var info = DatabaseEncryptionAnalyzer.AnalyzeDatabase(file, "pw4");
+        Assert.True(info.PasswordVerified);
+        Assert.Equal(EncryptionType.SQLCipher, info.EncryptionType);
+        using var db = new Database(file, "pw4");
+        Assert.Equal("sqlcipher", db.QueryValue<string>("SELECT x FROM t"));
+    }
+
+    [Fact]
     public void UpgradeFromAnOldVersionAndIntegrityCheck()
     {
         using var db = new Database(NewDatabase());

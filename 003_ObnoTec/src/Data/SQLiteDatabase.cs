@@ -147,7 +147,7 @@ namespace ObnoTec.Data
         {
             var builder = new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder
             {
-                DataSource = filePath,
+                DataSource = SQLCipherEncryptionHelper.DataSource(filePath),
                 Password = password,
                 Mode = Microsoft.Data.Sqlite.SqliteOpenMode.ReadWriteCreate
             };
@@ -526,20 +526,7 @@ namespace ObnoTec.Data
                 Execute("ALTER TABLE " + type.TableName + " RENAME TO _temp_", type.TableName);
                 CreateTable(t);
 
-                var legacyFields = Run(command =>
-                {
-                    using (var reader = command.ExecuteReader())
-                    {
-                        var fields = new List<string>();
-                        while (reader.Read())
-                        {
-                            for (int i = 0; i < reader.FieldCount; i++)
-                                fields.Add(reader.GetName(i));
-                            return fields;
-                        }
-                        return fields;
-                    }
-                }, "SELECT * FROM _temp_ LIMIT 1");
+                var legacyFields = QueryColumn<string>("SELECT name FROM pragma_table_info('_temp_')").ToList();
 
                 if (legacyFields.Count > 0)
                 {

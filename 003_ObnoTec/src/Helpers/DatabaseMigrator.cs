@@ -125,7 +125,7 @@ namespace ObnoTec.Helpers
         {
             try
             {
-                using (SqliteConnection conn = new SqliteConnection($"Data Source={secureFile};Password={password}"))
+                using (SqliteConnection conn = new SqliteConnection($"Data Source={SQLCipherEncryptionHelper.DataSource(secureFile)};Password={password}"))
                 {
                     conn.Open();
                     using (SqliteCommand cmd = conn.CreateCommand())

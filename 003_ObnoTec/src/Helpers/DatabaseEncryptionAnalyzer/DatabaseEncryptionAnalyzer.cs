@@ -78,7 +78,8 @@ namespace ObnoTec.Helpers.DatabaseEncryptionAnalyzer
                 return info;
             }
 
-            // Пробуем открыть без пароля
+            // Пробуем открыть без пароля; сперва закрываем пул Microsoft.Data.Sqlite: проба второй библиотекой SQLite снимает его блокировки (Linux)
+            SqliteConnection.ClearAllPools();
             if (TryOpenWithSystemSQLite(filePath) || TryOpenWithMicrosoftSqlite(filePath))
             {
                 info.Status = DatabaseStatus.AccessibleNoPassword;
@@ -204,7 +205,7 @@ namespace ObnoTec.Helpers.DatabaseEncryptionAnalyzer
             {
                 var builder = new SqliteConnectionStringBuilder
                 {
-                    DataSource = filePath,
+                    DataSource = SQLCipherEncryptionHelper.DataSource(filePath),
                     Password = password
                 };
 

@@ -12,6 +12,11 @@ namespace ObnoTec.Helpers.DatabaseEncryptionAnalyzer
     public static class SQLCipherEncryptionHelper
     {
         /// <summary>
+        /// Источник данных со схемой SQLCipher 4 (без неё SQLite3 Multiple Ciphers шифрует ChaCha20)
+        /// </summary>
+        public static string DataSource(string dbPath) => $"file:{Uri.EscapeDataString(dbPath)}?cipher=sqlcipher&legacy=4";
+
+        /// <summary>
         /// Шифрует существующую незашифрованную базу данных в SQLCipher
         /// </summary>
         /// <param name="sourceDbPath">Путь к исходной базе данных</param>
@@ -38,7 +43,7 @@ namespace ObnoTec.Helpers.DatabaseEncryptionAnalyzer
                     sourceConnection.Open();
 
                     // Создаем и открываем целевую зашифрованную базу данных
-                    using (var targetConnection = new SqliteConnection($"Data Source={targetDbPath};Password={password}"))
+                    using (var targetConnection = new SqliteConnection($"Data Source={DataSource(targetDbPath)};Password={password}"))
                     {
                         targetConnection.Open();
 
@@ -174,7 +179,7 @@ namespace ObnoTec.Helpers.DatabaseEncryptionAnalyzer
         {
             try
             {
-                using (var connection = new SqliteConnection($"Data Source={dbPath};Password={password}"))
+                using (var connection = new SqliteConnection($"Data Source={DataSource(dbPath)};Password={password}"))
                 {
                     connection.Open();
                     
