@@ -180,6 +180,17 @@ public class CommonTests
     }
 
     [Fact]
+    public void AbortedThreadWithoutCallbackEndsQuietly()
+    {
+        var sleeping = new ManualResetEventSlim();
+        var thread = ThreadHelper.Start(() => { sleeping.Set(); Thread.Sleep(Timeout.Infinite); });
+        var started = thread;
+        Assert.True(sleeping.Wait(5000));
+        ThreadHelper.Abort(ref thread);
+        Assert.True(started.Join(5000));   // a rethrown interrupt would end the whole test process
+    }
+
+    [Fact]
     public void DirectoryUtilCreatesRelativeAndNestedPaths()
     {
         var root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());

@@ -317,6 +317,13 @@ public class DataTests : IDisposable
     }
 
     [Fact]
+    public void StatisticsAreaOverAWindowInterpolatesBothEnds()
+    {
+        var samples = Enumerable.Range(0, 5).Select(i => new Sample(i * 0.5, 10 + 10 * i)).ToArray();   // 10 + 20 t
+        Assert.Equal(35, StatisticsCalculator.Calculate(samples, 0.75, 1.75).Power, 6);
+    }
+
+    [Fact]
     public void StatisticsSkipFlaggedSamplesAndTheSecondAfterAChange()
     {
         var samples = WorkRest(80).ToList();

@@ -15,12 +15,14 @@ namespace ObnoTec {
             if (action == null) throw new ArgumentNullException(nameof(action));
 
             // Without an error callback, the exception is rethrown, and an unhandled exception on
-            // a thread ends the process. With a callback, it runs on the worker thread itself and
-            // also receives the ThreadInterruptedException that Abort raises in a waiting thread.
+            // a thread ends the process; only the ThreadInterruptedException that Abort raises in a
+            // waiting thread ends it quietly, as an aborted thread did. With a callback, it runs on
+            // the worker thread itself and also receives that ThreadInterruptedException.
             var thread = new Thread(() => {
                 try {
                     action();
                 } catch (Exception e) {
+                    if (error == null && e is ThreadInterruptedException) return;
                     if (error == null) throw;
                     error(e);
                 }

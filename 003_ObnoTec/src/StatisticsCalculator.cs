@@ -81,7 +81,7 @@ namespace ObnoTec
                     Sample last = samples.ElementAt(startIndex - 1);
                     Sample first = samples.ElementAt(startIndex);
                     var dif = first.Time - last.Time;
-                    ps =  dif == 0 ? 0 : MathHelper.Lerp(last.Value, first.Value, (startSampleTime - first.Time) / dif);
+                    ps =  dif == 0 ? 0 : MathHelper.Lerp(last.Value, first.Value, (startSampleTime - last.Time) / dif);
                 }
 
                 var lastValidTime = 10000d;
@@ -172,7 +172,7 @@ namespace ObnoTec
 
                 //Deviation
                 nonZeroAverage = 0;
-                if (endIndex < samples.Count - 1)
+                if (endIndex < samples.Count)
                 {
                     Sample last = samples.ElementAt(endIndex);
                     var dif = last.Time - pt;
