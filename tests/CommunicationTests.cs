@@ -156,6 +156,16 @@ public class CommunicationTests
     }
 
     [Fact]
+    public async Task ReportFromAUnitWithNoStoredDaysCompletesEmpty()
+    {
+        var device = new Device { Type = DeviceType.Coach };
+        Dictionary<DateTime, DailyEntry> report = null;
+        device.DownloadReport(r => report = r, p => { });
+        await Play(device, new ProtocolV3(), 2, Packet(30, 0x00, 26, 3, 1, 0, 5, 2, 7, 6));   // no statistics bit: no data
+        Assert.Empty(report);
+    }
+
+    [Fact]
     public async Task SessionPacketsRaiseTheRalveTroAndDeNovoEvents()
     {
         var device = new Device { Type = DeviceType.DeNovoPro };
