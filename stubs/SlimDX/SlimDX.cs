@@ -1,6 +1,7 @@
 // Stand-in for SlimDX's Direct3D 9 renderer, which is not served and needs Direct3D: the called
-// types and members only. Objects are created and disposed and state calls are accepted, but
-// nothing is drawn; the maths types compute for real.
+// types and members only. It reports, as a machine without Direct3D does, that none is available:
+// GetDeviceCaps throws, so SlimDxDevice.Init leaves IsAvailable false and the graph falls back to
+// GDI. The other types only let the callers build; the maths types compute for real.
 using System;
 
 namespace SlimDX
@@ -125,7 +126,7 @@ namespace SlimDX.Direct3D9
 
     public class Direct3D : ComObject
     {
-        public Capabilities GetDeviceCaps(int adapter, DeviceType type) => new Capabilities();
+        public Capabilities GetDeviceCaps(int adapter, DeviceType type) => throw new NotSupportedException("Direct3D is not available.");
 
         public bool CheckDeviceMultisampleType(int adapter, DeviceType type, Format format, bool windowed, MultisampleType multisample) => false;
     }
