@@ -69,24 +69,48 @@ public class CommunicationTests
         Assert.True(device.TotalPackets > device.ErrorPackets);
     }
 
+    // Old format: 0x00, id, status, 8 data bytes, sum parity
+    static byte[] Old(byte id, params byte[] data)
+    {
+        var p = new byte[12];
+        p[1] = id;
+        data.CopyTo(p, 2);
+        p[11] = ProtocolHelper.GetParity(p, 0);
+        return p;
+    }
+
     [Fact]
     public async Task OldStatisticsPacketSwitchesToProtocolV1AndOldPacketsDecode()
     {
-        // Old format: 0x00, id, status, 8 data bytes, sum parity
-        byte[] Old(byte id, params byte[] data)
-        {
-            var p = new byte[12];
-            p[1] = id;
-            data.CopyTo(p, 2);
-            p[11] = ProtocolHelper.GetParity(p, 0);
-            return p;
-        }
         var device = await Play(new Device(), new ProtocolV4(), 2, Old(14, 0x80, 2, 3, 10), Old(12, 0x80, 7, 0, 0, 0, 0, 0, 9));
         Assert.Equal(DeviceType.ETSClassic, device.Type);
         Assert.IsType<ProtocolV1>(device.Protocol);
         Assert.Equal(typeof(ProtocolV4), Protocol.GetProtocolByDeviceType(DeviceType.MyoPlusPro));
         Assert.Equal(typeof(ProtocolV2), Protocol.GetProtocolByDeviceType(DeviceType.Bravo));
         Assert.Equal(typeof(ProtocolV3), Protocol.GetProtocolByDeviceType(DeviceType.Coach));
+    }
+
+    [Fact]
+    public async Task EtsClassicReportHoldsTheEntryOfItsUndatedFrames()
+    {
+        // ProtocolV1: frames 14-26 carry no date, so they fill one entry; the download ends when the
+        // first frame comes round the third time. A frame with a wrong sum is dropped.
+        var device = new Device { Type = DeviceType.ETSClassic };
+        Dictionary<DateTime, DailyEntry> report = null;
+        device.DownloadReport(r => report = r, p => { });
+        var garbled = Old(20, 0, 0, 0, 0, 0, 0, 0, 0xDB, 0x03);
+        garbled[10] = 0x07;                            // peak 201.1 under the sum of 98.7
+        await Play(device, new ProtocolV1(), 3,
+            Old(14, 3, 3, 10),                          // EMG: 10 x (3 s work + 3 s rest)
+            Old(16, 0, 0, 0, 0, 0, 0, 0, 30, 45),       // stim 30/45
+            Old(17, 10, 0, 1, 0, 0xC4, 0x09),           // 2500 over 10 work seconds
+            Old(20, 0, 0, 0, 0, 0, 0, 0, 0xDB, 0x03),   // channel 1 peak 98.7
+            Old(21, 0xC8, 0x01),                        // channel 2 peak 45.6
+            Old(14, 3, 3, 10), garbled);
+        var entry = Assert.Single(report).Value;
+        Assert.Equal((TimeSpan.FromSeconds(60), 30.0, 45.0), (entry.EmgTime, entry.Stim1, entry.Stim2));
+        Assert.Equal(25, entry.Channel1.WorkAverage, 6);
+        Assert.Equal((98.7, 45.6), (Math.Round(entry.Channel1.Peak, 6), Math.Round(entry.Channel2.Peak, 6)));
     }
 
     static Packet131 Day(int day, float workAverage)

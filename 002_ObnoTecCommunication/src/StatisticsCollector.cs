@@ -104,7 +104,6 @@ namespace ObnoTec.Communication
         {
             if (!active) return;
             active = false;
-            entries.Remove(default(DateTime));  // the "no data" of a unit without stored days (ProtocolV3) is no day
             if (reportCallback != null)
                 reportCallback(new Dictionary<DateTime, DailyEntry>(entries));
             Deliver();

@@ -31,6 +31,7 @@ namespace ObnoTec.Communication.Protocols
                         {
                             // Completed flag helps to distinguish no data
                             // from first packet without any reports
+                            if (!hasStats) collector.Clear();
                             collector.Complete();
                             return;
                         }
