@@ -24,6 +24,8 @@ public class CommonTests
         Assert.Equal(0x8000 | 525, small.value);
         Assert.Equal(5.25, small.Value, 6);
         Assert.Equal(123.5, new Sample(0, 123.5).Value, 6);
+        Assert.Equal(3276.7, new Sample(0, 5000).Value, 6);       // saturates below the scale bit
+        Assert.Equal(new Sample(0, 5000).value, Sample.ConvertValue(5000));
         Assert.NotEqual(small, new Sample(1.23456, 5.25, SampleType.Rest));
         Assert.True(small == Sample.Create(12345, 0x8000 | 525, SampleType.Work));
         // Aliases name the flags that other parts already store; new flags do not collide
@@ -150,7 +152,7 @@ public class CommonTests
                 ctx.Response.Close();
             }
         });
-        Assert.Equal("GET:?a=1&b[]=x&b[]=y z:", WebHelper.HttpGet(prefix, new { a = 1, b = new[] { "x", "y z" } }).Replace("%20", " "));
+        Assert.Equal("GET:?a=1&b[]=x&b[]=y z&c[]=2:", WebHelper.HttpGet(prefix, new { a = 1, b = new[] { "x", "y z" }, c = new[] { 2 } }).Replace("%20", " "));
         Assert.Equal("POST::k=v", WebHelper.HttpPost(prefix, new { k = "v" }));
 
         var file = Path.GetTempFileName();
@@ -162,6 +164,10 @@ public class CommonTests
         Assert.Equal(100, progress, 3);
         Assert.True(server.Wait(5000));
         Assert.Equal("b:c", WebHelper.ParseKeyValue("a:b:c\r\nd:e")["a"]);
+        var stream = new MemoryStream(new byte[] { 1, 2, 3 }) { Position = 2 };
+        var copy = Task.Run(() => stream.ToByteArray());
+        Assert.True(copy.Wait(5000));                          // a stream read from the middle ended the loop never
+        Assert.Equal(new byte[] { 1, 2, 3 }, copy.Result);
     }
 
     [Fact]

@@ -1,5 +1,5 @@
 /*
- * Copies a seekable stream into a new array sized from its Length, calling Read repeatedly because
+ * Copies a seekable stream from its start into a new array sized from its Length, calling Read repeatedly because
  * one call may return fewer bytes than requested; a null stream gives null.
  */
 using System.IO;
@@ -10,6 +10,7 @@ namespace ObnoTec {
         public static byte[] ToByteArray(this Stream stream)
         {
             if (stream == null) return null;
+            stream.Position = 0;
             int total = (int)stream.Length;
             int read = 0;
             var bytes = new byte[total];

@@ -90,7 +90,8 @@ namespace ObnoTec {
                                 }
                                 fileStream.Write(buffer, 0, read);
                                 totalBytes += read;
-                                prog += read / (double)response.ContentLength * (100.0 / files.Count);
+                                if (response.ContentLength > 0)
+                                    prog += read / (double)response.ContentLength * (100.0 / files.Count);
                                 if (progress != null) {
                                     // Copies into locals so each queued callback reports the
                                     // values of its own chunk rather than those of later chunks.
@@ -185,11 +186,9 @@ namespace ObnoTec {
             var val = p.GetValue(obj, null);
             if (val != null) {
                 // Each non-null element repeats the name with [], so ids = { "1", "2" } gives
-                // "ids[]=1&ids[]=2". The cast relies on array covariance, which holds only for
-                // reference element types, so a value-type array such as int[] throws
-                // InvalidCastException.
+                // "ids[]=1&ids[]=2"; elements of value-type arrays such as int[] are boxed.
                 if (p.PropertyType.IsArray) {
-                    var arr = (IEnumerable<object>)val;
+                    var arr = ((System.Collections.IEnumerable)val).Cast<object>();
                     return string.Join("&", arr
                         .Where(x => x != null)
                         .Select(x => p.Name + "[]=" + Uri.EscapeDataString(x.ToString()))

@@ -24,6 +24,7 @@ namespace ObnoTec.Common
                 else
                 {
                     combinedTokenSource.Cancel();
+                    token.ThrowIfCancellationRequested();
                     throw new TimeoutException();
                 }
             }
@@ -48,6 +49,7 @@ namespace ObnoTec.Common
                 else
                 {
                     combinedTokenSource.Cancel();
+                    token.ThrowIfCancellationRequested();
                     throw new TimeoutException();
                 }
             }
@@ -71,6 +73,7 @@ namespace ObnoTec.Common
                 else
                 {
                     combinedTokenSource.Cancel();
+                    token.ThrowIfCancellationRequested();
                     throw new TimeoutException();
                 }
             }
@@ -94,6 +97,7 @@ namespace ObnoTec.Common
                 else
                 {
                     combinedTokenSource.Cancel();
+                    token.ThrowIfCancellationRequested();
                     throw new TimeoutException();
                 }
 

@@ -27,11 +27,12 @@ namespace ObnoTec.Models
         public Sample(double time, double value, SampleType type=SampleType.None)
         {
             // Casts truncate toward zero: 1.23456 s becomes 12345 units. The time field spans
-            // about 429496 s, and the tenths range for values tops out at 6553.5.
+            // about 429496 s, and the tenths range for values tops out at 3276.7, where larger
+            // values saturate.
             this.time = (uint)(time * 10000);
             this.value = (ushort)((value < 20)
                 ? (ushort)(value * 100) | 0x8000
-                : (ushort)(value * 10)
+                : (ushort)Math.Min(value * 10, 0x7FFF)
             );
             this.Type = type;
         }
@@ -107,12 +108,13 @@ namespace ObnoTec.Models
          * Convert value to unit format.
          * Values of 20uV and above are stored in tenths of a uV.
          * Values below 20uV have the highest bit set and are stored in hundredths of a uV.
+         * Values from 3276.7uV up saturate there, as the highest bit is taken.
          *
          * @param value  Value in uV.
          * @return       Value in unit format.
          */
         public static ushort ConvertValue(double value) => (ushort)((value < 20)
                 ? (ushort)(value * 100) | 0x8000
-                : (ushort)(value * 10));
+                : (ushort)Math.Min(value * 10, 0x7FFF));
     }
 }
