@@ -88,6 +88,7 @@ public class CommunicationTests
         Assert.Equal(typeof(ProtocolV4), Protocol.GetProtocolByDeviceType(DeviceType.MyoPlusPro));
         Assert.Equal(typeof(ProtocolV2), Protocol.GetProtocolByDeviceType(DeviceType.Bravo));
         Assert.Equal(typeof(ProtocolV3), Protocol.GetProtocolByDeviceType(DeviceType.Coach));
+        Assert.True(ProtocolHelper.CanBeStartOfPacket(Old(14), 0, 12));     // 0x00 followed by a length
     }
 
     [Fact]
@@ -213,6 +214,8 @@ public class CommunicationTests
         Assert.Equal("Sports - P3", device.ModeName);
         Assert.Equal("SPOR", device.ShortModeName);
         Assert.Equal("EMG Custom - PC2", DeviceHelper.GetProgramName(ClinicalMode.SineBravo, 2));
+        Assert.Equal("EMG-U - P01", DeviceHelper.GetProgramName(ClinicalMode.SineBravo, 4));      // first preset after the cut-off 3
+        Assert.Equal("EMG - P01", DeviceHelper.GetProgramName(ClinicalMode.DuoBravoU, 5));
         Assert.Equal("Unknown", DeviceHelper.GetModeName(ClinicalMode.SineBravo, 99));
         Assert.Equal(EmgEtsStim.Ets, DeviceHelper.GetTypeOfMode(ClinicalMode.MyoPlusETSCustom, 1));
         Assert.Equal(EmgEtsStim.Emg, DeviceHelper.GetTypeOfMode(ClinicalMode.MyoPlusSports, 1));   // no preset known

@@ -96,6 +96,8 @@ public sealed class DeviceManagerTests : IDisposable
         Assert.True(SpinWait.SpinUntil(() => emg > 5, 5000));
         cts.Cancel();
         feeding.Wait();
+        manager.UsbSerialDevicesEnabled = false;
+        Assert.False(manager.UsbSerialDevicesEnabled);
     }
 
     [Fact]

@@ -26,6 +26,7 @@ namespace ObnoTec.Communication
         static bool? _isBluetoothAvailable;
         static Dictionary<ulong, string> _deviceCache = new Dictionary<ulong, string>();
         static Dictionary<ulong, DateTime> _lastSeen = new Dictionary<ulong, DateTime>();
+        static readonly object _cacheLock = new object();
         private static Channel<ulong> _detectedDevicesAdvertisementChannel;
         private static bool _isInitialized = false;
 
@@ -35,7 +36,7 @@ namespace ObnoTec.Communication
             return Task.CompletedTask;
         }
 
-        private static IEnumerable<(ulong, string)> GetAvailableCachedDevices(DateTime now) => _deviceCache.Where(x => (now - _lastSeen[x.Key]).TotalSeconds < AvailableTimeout).Select(x => (x.Key, x.Value)).ToList();
+        private static IEnumerable<(ulong, string)> GetAvailableCachedDevices(DateTime now) { lock (_cacheLock) return _deviceCache.Where(x => (now - _lastSeen[x.Key]).TotalSeconds < AvailableTimeout).Select(x => (x.Key, x.Value)).ToList(); }
 
         private static async Task ProcessDetectedDeviceAdvertisement()
         {
@@ -44,11 +45,21 @@ namespace ObnoTec.Communication
             {
                 while (channel.TryRead(out var deviceId))
                 {
-                    var device = await Windows.Devices.Bluetooth.BluetoothLEDevice.FromBluetoothAddressAsync(deviceId);
-                    if (device != null && !string.IsNullOrEmpty(device.Name))
+                    try
                     {
-                        _deviceCache[device.BluetoothAddress] = device.Name;
-                        _lastSeen[device.BluetoothAddress] = DateTime.Now;
+                        var device = await Windows.Devices.Bluetooth.BluetoothLEDevice.FromBluetoothAddressAsync(deviceId);
+                        if (device != null && !string.IsNullOrEmpty(device.Name))
+                        {
+                            lock (_cacheLock)
+                            {
+                                _deviceCache[device.BluetoothAddress] = device.Name;
+                                _lastSeen[device.BluetoothAddress] = DateTime.Now;
+                            }
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        // a device that vanished is looked up again at its next advertisement
                     }
                 }
             }

@@ -358,8 +358,8 @@ public class Device : NotifyPropertyChanged {
     }
 
     /// <summary>
-    /// Only whether _name is null decides the branch; the text always comes from
-    /// DeviceTypeUtility.GetDeviceName(Type). Example: a type name "N" with FirmwareVersion "1.0"
+    /// Only whether _name is null decides the branch: the name from SetDeviceInfo, else
+    /// DeviceTypeUtility.GetDeviceName(Type). Example: a name "N" with FirmwareVersion "1.0"
     /// gives "N v1.0", while an empty or whitespace version gives just "N".
     /// </summary>
     public string Name {
@@ -371,9 +371,9 @@ public class Device : NotifyPropertyChanged {
             if (_name != null) {
                 // The name has been set from 194v1, just prepend the firmware version
                 if (string.IsNullOrWhiteSpace(FirmwareVersion))
-                    return name;
+                    return _name;
 
-                return string.Format("{0} v{1}", name, FirmwareVersion);
+                return string.Format("{0} v{1}", _name, FirmwareVersion);
             } else {
                 // We don't have a name, fall back to all the 193 stuff we've done
                 if (Type == DeviceType.NotConnected)

@@ -244,8 +244,8 @@ namespace ObnoTec.Communication {
                     return String.Format("{0} - PC{1}", modeName, prog);
                 } else {
                     // Preset Bravo programs are renumbered from the cut-off with two digits:
-                    // SineBravo program 5 looks up "EMG-N" and gives "EMG-N - P01".
-                    return String.Format("{0} - P{1:00}", modeName, (prog - 4));
+                    // SineBravo program 5 looks up "EMG-N" and gives "EMG-N - P02".
+                    return String.Format("{0} - P{1:00}", modeName, (prog - (mode == ClinicalMode.SineBravo ? 3 : 4)));
                 }
             } else {
                 // Program 0 and the Unknown mode use the bare name; the format string simply

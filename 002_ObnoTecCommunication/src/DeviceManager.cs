@@ -334,7 +334,7 @@ namespace ObnoTec.Communication
             }
             set
             {
-                if (value)
+                if (value != _usbSerialDevicesEnabled)
                 {
                     _usbSerialDevicesEnabled = value;
                     NotifyChange(() => UsbSerialDevicesEnabled);

@@ -54,7 +54,7 @@ namespace ObnoTec.Communication
 
         public static bool CanBeStartOfPacket(byte[] buffer, int index, int size)
         {
-            return (buffer[index] == 0x00 || buffer[index] == 0xF8) && (index == size - 1 || buffer[index] > 0);
+            return (buffer[index] == 0x00 || buffer[index] == 0xF8) && (index == size - 1 || buffer[index + 1] > 0);
         }
 
         public static byte[] CreatePacket2(byte id, byte[] data, ref int size)

@@ -8,6 +8,8 @@ namespace ObnoTec.Communication.BluetoothLEExceptions
         {
 
         }
+
+        public BluetoothLEException(string message, Exception innerException) : base(message, innerException) { }
     }
 
     public class BluetoothLENoService : BluetoothLEException
@@ -27,7 +29,7 @@ namespace ObnoTec.Communication.BluetoothLEExceptions
 
     public class BluetoothLENotificationException : BluetoothLEException
     {
-        public BluetoothLENotificationException(string message, Exception innerException = null) : base(message)
+        public BluetoothLENotificationException(string message, Exception innerException = null) : base(message, innerException)
         { 
             InnerException = innerException;
         }
