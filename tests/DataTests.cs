@@ -113,6 +113,24 @@ public class DataTests : IDisposable
         Assert.Equal("Ann", db.QueryAll<User>().Single().Name);
     }
 
+    public class Badge
+    {
+        [System.ComponentModel.DataAnnotations.Key, ObnoTec.Data.ColumnName("Badge_Id")] public long Number { get; set; }
+        public string Name { get; set; }
+    }
+
+    [Fact]
+    public void PasswordDatabaseFindsAndDeletesByAKeyColumnName()
+    {
+        using var db = new Database(NewDatabase(password: "secret"), "secret");
+        db.CreateTable(typeof(Badge));
+        var badge = new Badge { Name = "a" };
+        db.Insert(badge);
+        Assert.Equal(("a", badge.Number), (db.QueryById<Badge>(badge.Number)?.Name, db.QueryAll<Badge>().Single().Number));
+        db.Delete(badge);
+        Assert.Empty(db.QueryAll<Badge>());
+    }
+
     [Fact]
     public void SQLCipher4FileOpensWithItsPassword()
     {
@@ -193,6 +211,7 @@ public class DataTests : IDisposable
         Assert.Equal(new byte[] { 1, 2 }, attachments.GetContents(attachments.GetAllForSession(all[6]).Single()));
         var graph = new GraphRepository().GetById(all[0].GraphId);
         Assert.Equal("m", graph.Markers.Single().Comments);
+        Assert.Null(new GraphMarker().ToString());      // a marker without comments
         Assert.Equal("i", graph.Indicators.Single().Comments);
         Assert.Equal(new[] { "m" }, new GraphMarkerRepository().GetCommonComments(GraphMarkerType.Marker));
 
@@ -304,9 +323,13 @@ public class DataTests : IDisposable
         File.WriteAllBytes(plain + ".junk", new byte[100]);
         Assert.Equal(DatabaseStatus.Corrupted, DatabaseEncryptionAnalyzer.AnalyzeDatabase(plain + ".junk").Status);
 
+        using (var source = new Database(plain))
+            source.Execute("CREATE TABLE extra (\"first name\" text); INSERT INTO extra VALUES ('Ann'); CREATE INDEX extra_name ON extra (\"first name\")");
         var secure = Path.Combine(folder, "secure.db");
         SQLCipherEncryptionHelper.EncryptDatabase(plain, secure, "pw");
         Assert.True(SQLCipherEncryptionHelper.VerifyEncryptedDatabase(secure, "pw"));
+        using (var encrypted = new Database(secure, "pw"))
+            Assert.Equal(("Ann", 1L), (encrypted.QueryValue<string>("SELECT \"first name\" FROM extra"), encrypted.QueryValue<long>("SELECT COUNT(*) FROM sqlite_master WHERE name='extra_name'")));
         Assert.False(SQLCipherEncryptionHelper.VerifyEncryptedDatabase(secure, "other"));
 
         Assert.Equal("pw2", DatabaseMigrator.Migrate(plain, null, "pw2"));
@@ -330,6 +353,7 @@ public class DataTests : IDisposable
         samples[15] = new Sample(samples[15].Time, 1000, SampleType.Work | SampleType.Flagged);
         var s = StatisticsCalculator.Calculate(samples);
         Assert.Equal(40, s.Peak);               // the flagged sample is left out
+        Assert.Equal(1760.0 / 79, s.Average, 6); // of the average's count too
         Assert.Equal(40, s.WorkAverage, 6);
         Assert.Equal(5, s.RestAverage, 6);
         Assert.Equal(5, s.RestPeak);
@@ -346,6 +370,21 @@ public class DataTests : IDisposable
         ets.CalculateStatistics(graph);
         Assert.Equal(50, ets.AverageScore, 6);
         Assert.Equal(TimeSpan.FromSeconds(3), ets.StimTime);
+    }
+
+    [Fact]
+    public void WorkTrialFollowedByRestHasItsOnsetAndRelease()
+    {
+        // rest 0-1.9 s, work 2.0-5.9 s (20 uV for half a second, then 40-42), rest from 6.0 s
+        var emg = Enumerable.Range(0, 100).Select(i => i < 20 || i >= 60 ? new Sample(i * 0.1, 5, SampleType.Rest)
+            : new Sample(i * 0.1, i < 25 ? 20 : 40 + i % 3, i == 20 ? SampleType.Work | SampleType.MarkerStart : i == 59 ? SampleType.Work | SampleType.MarkerEnd : SampleType.Work)).ToArray();
+        var channel = new WorkRestChannel();
+        channel.CalculateStatistics(emg);
+        Assert.Equal((1, 1), (channel.ValidOnsets, channel.ValidReleases));
+        Assert.Equal(0.5, channel.AverageOnset, 3);      // threshold from the average of the window alone
+        Assert.Equal(0.1, channel.AverageRelease, 3);
+        channel.NewCalculateOnsetsAndReleases(emg, 15);
+        Assert.Equal((1, 1), (channel.ValidOnsets, channel.ValidReleases));
     }
 
     [Fact]

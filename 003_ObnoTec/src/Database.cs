@@ -78,8 +78,10 @@ namespace ObnoTec
                 db.SetDatabaseVersion(Version);
                 db.InsertStandardData(ralveTro);
 
+#if DEBUG
                 Debug.Print("DEBUG build: Adding test patient 'Bob Example'");
                 db.Insert(new Patient { PatientId = "0~", FirstName = "Bob", Surname = "Example", Sex = Sex.Male, IsDefault = true });
+#endif
 
                 transaction.Commit();
             }

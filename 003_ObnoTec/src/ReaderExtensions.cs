@@ -123,6 +123,8 @@ namespace ObnoTec
 
                 if (pm && hour != 12)
                     hour += 12;
+                else if (!pm && hour == 12 && match.Groups[6].Success)
+                    hour = 0;
 
                 return new DateTime(value.Year, value.Month, value.Day, hour, minute, 0);
             }

@@ -86,7 +86,7 @@ namespace ObnoTec
 
                 var lastValidTime = 10000d;
                 count = 0;
-                for (int index = startIndex; index < endIndex; index++, count++)
+                for (int index = startIndex; index < endIndex; index++)
                 {
                     var sample = samples.ElementAt(index);
                     var value = sample.Value;
@@ -131,6 +131,7 @@ namespace ObnoTec
                         }
 
                         nonZeroAverage += value;
+                        count++;
                     }
                     
                     //Calculate total power output by integrating the equation
@@ -182,7 +183,8 @@ namespace ObnoTec
                 for (int index = startIndex; index < endIndex; index++)
                 {
                     var value = samples.ElementAt(index).Value;
-                    nonZeroAverage += Math.Abs(calc.Average - value);
+                    if ((samples.ElementAt(index).Type & SampleType.Flagged) == 0)
+                        nonZeroAverage += Math.Abs(calc.Average - value);
                 }
                 if (count != 0 && calc.Average != 0)
                     calc.DeviationPercent = (nonZeroAverage / count) / calc.Average;

@@ -407,7 +407,7 @@ namespace ObnoTec.Data
             if (obj == null) return;
             var type = TypeDescription.Get(obj.GetType());
 
-            var sql = $"DELETE FROM {type.TableName} WHERE {type.Key.Name.ToLowerInvariant()}=?";
+            var sql = $"DELETE FROM {type.TableName} WHERE {GetColumnName(type.Key)}=?";
             Execute(sql, type.Key.GetValue(obj));
         }
 
@@ -419,7 +419,7 @@ namespace ObnoTec.Data
         public void DeleteById<T>(object id) where T : new()
         {
             var type = TypeDescription.Get(typeof(T));
-            var sql = $"DELETE FROM {type.TableName} WHERE {type.Key.Name.ToLowerInvariant()}=?";
+            var sql = $"DELETE FROM {type.TableName} WHERE {GetColumnName(type.Key)}=?";
             Execute(sql, id);
         }
 
@@ -434,7 +434,7 @@ namespace ObnoTec.Data
         public T QueryById<T>(object id) where T : new()
         {
             var type = TypeDescription.Get(typeof(T));
-            var sql = $"SELECT * FROM {type.TableName} WHERE {type.Key.Name.ToLowerInvariant()}=?";
+            var sql = $"SELECT * FROM {type.TableName} WHERE {GetColumnName(type.Key)}=?";
             return QueryRow<T>(sql, id);
         }
 
@@ -751,7 +751,7 @@ namespace ObnoTec.Data
                     {
                         var columnAttribute = f.Property.GetCustomAttributes(typeof(ColumnNameAttribute), false)
                                                         .FirstOrDefault() as ColumnNameAttribute;
-                        return columnAttribute != null && columnAttribute.Name == fieldName;
+                        return columnAttribute != null && columnAttribute.Name.ToLowerInvariant() == fieldName;
                     });
                     if (field != null)
                     {

@@ -110,7 +110,8 @@ namespace ObnoTec.Helpers
             }
             finally
             {
-                // Удаляем временные файлы
+                // Удаляем временные файлы (пул держит secureFile и после неудачной проверки)
+                SqliteConnection.ClearAllPools();
                 if (File.Exists(tempPlainFile))
                     File.Delete(tempPlainFile);
                 if (File.Exists(secureFile))

@@ -48,7 +48,7 @@ namespace ObnoTec.Models
     /// </returns>
     public override string ToString()
     {
-      var sepIndex = Comments.IndexOf('\r');
+      var sepIndex = Comments?.IndexOf('\r') ?? -1;
       if (sepIndex == -1) return Comments;
       return Comments.Substring(0, sepIndex);
     }

@@ -52,7 +52,7 @@ namespace ObnoTec.Models
     /// <returns>Hash code.</returns>
     public override int GetHashCode()
     {
-      return Name.GetHashCode() ^ Id.GetHashCode();
+      return Id != 0 ? Id.GetHashCode() : (Name?.GetHashCode() ?? 0);
     }
   }
 }

@@ -194,6 +194,7 @@ namespace ObnoTec.Repositories
         // first delete the graphs
         foreach (var session in sessions) {
           attachmentRepo.RemoveAllForSession(session);
+          elecRepo.RemoveAllForSession(session);
           graphRepo.Remove(session.GraphId);
         }
         // next delete the sessions

@@ -38,7 +38,7 @@ namespace ObnoTec.Helpers.DatabaseEncryptionAnalyzer
                 {
                     DataSource = inputDbPath,
                     Password = password,
-                    JournalMode = SQLiteJournalModeEnum.Wal
+                    JournalMode = SQLiteJournalModeEnum.Default
                 };
 
                 string encryptedConnectionString = builder.ConnectionString;

@@ -59,6 +59,19 @@ namespace ObnoTec.Helpers.DatabaseEncryptionAnalyzer
                             CopyTableData(sourceConnection, targetConnection, table);
                         }
 
+                        // Индексы, представления и триггеры создаются после данных
+                        using (var cmd = sourceConnection.CreateCommand())
+                        {
+                            cmd.CommandText = "SELECT sql FROM sqlite_master WHERE type IN ('index','view','trigger') AND sql IS NOT NULL";
+                            using (var reader = cmd.ExecuteReader())
+                                while (reader.Read())
+                                    using (var targetCmd = targetConnection.CreateCommand())
+                                    {
+                                        targetCmd.CommandText = reader.GetString(0);
+                                        targetCmd.ExecuteNonQuery();
+                                    }
+                        }
+
                         targetConnection.Close();
                     }
 
@@ -143,7 +156,7 @@ namespace ObnoTec.Helpers.DatabaseEncryptionAnalyzer
 
                         // Генерируем SQL для вставки данных
                         string columns = string.Join(", ", columnNames.Select(c => "\"" + c.Replace("\"", "\"\"") + "\""));
-                        string parameters = string.Join(", ", columnNames.Select(c => $"@{c}"));
+                        string parameters = string.Join(", ", columnNames.Select((c, i) => $"@p{i}"));
                         string insertSql = $"INSERT INTO {quotedTable} ({columns}) VALUES ({parameters})";
 
                         using (var targetCmd = target.CreateCommand())
@@ -151,9 +164,9 @@ namespace ObnoTec.Helpers.DatabaseEncryptionAnalyzer
                             targetCmd.CommandText = insertSql;
 
                             // Добавляем параметры
-                            foreach (var colName in columnNames)
+                            for (int i = 0; i < columnNames.Count; i++)
                             {
-                                targetCmd.Parameters.Add($"@{colName}", SqliteType.Text);
+                                targetCmd.Parameters.Add($"@p{i}", SqliteType.Text);
                             }
 
                             // Копируем данные построчно
@@ -162,7 +175,7 @@ namespace ObnoTec.Helpers.DatabaseEncryptionAnalyzer
                                 for (int i = 0; i < columnNames.Count; i++)
                                 {
                                     object value = reader.IsDBNull(i) ? null : reader.GetValue(i);
-                                    targetCmd.Parameters[$"@{columnNames[i]}"].Value = value ?? DBNull.Value;
+                                    targetCmd.Parameters[i].Value = value ?? DBNull.Value;
                                 }
                                 targetCmd.ExecuteNonQuery();
                             }

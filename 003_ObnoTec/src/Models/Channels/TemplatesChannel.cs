@@ -60,7 +60,7 @@ namespace ObnoTec.Models.Channels
                         count++;
                         emgIndex++;
                     }
-                    AverageDeviation = (totalDeviation / (double)count);
+                    AverageDeviation = count == 0 ? 0.0 : (totalDeviation / (double)count);
                 }
             }
         }
@@ -90,7 +90,7 @@ namespace ObnoTec.Models.Channels
                     pointsInTemplate++;
                     emgIndex++;
                 }
-                Score = pointsAboveThreshold * 100 / pointsInTemplate;
+                Score = pointsInTemplate == 0 ? 0 : pointsAboveThreshold * 100 / pointsInTemplate;
             }
             base.NewCalculateStatistics(emg);
         }

@@ -159,7 +159,7 @@ namespace ObnoTec.Models.Channels
                 if ((emg[i].Type & (SampleType.MVC | SampleType.MarkerStart)) == (SampleType.MVC | SampleType.MarkerStart))
                 {
                     int indexOfEndOfWorkTrial = i;
-                    while (indexOfEndOfWorkTrial < emg.Length - 1 && (emg[indexOfEndOfWorkTrial].Type & SampleType.MVC)== SampleType.MVC)
+                    while (indexOfEndOfWorkTrial < emg.Length - 1 && (emg[indexOfEndOfWorkTrial + 1].Type & SampleType.MVC)== SampleType.MVC)
                         indexOfEndOfWorkTrial++;
                     double workingTime = emg[indexOfEndOfWorkTrial].Time - emg[i].Time;
                     int calcInterval = (workingTime < LIMIT_SHORT_CONTRACTION) ? 1 : 2;
@@ -169,12 +169,13 @@ namespace ObnoTec.Models.Channels
                     double endActivationMarkerTime = endOfWorkingTrialTime + calcInterval;
                     double totalAct = 0.0;
                     int numAvgAct = 0;
-                    for (int j = i; j < emg.Length && emg[j].Time < endWorkingMarkerTime + 1.0 /*TIMESTEP*/; j++, numAvgAct++)
+                    for (int j = i; j < emg.Length && emg[j].Time < endWorkingMarkerTime + 1.0 /*TIMESTEP*/; j++)
                     {
                         Sample s = emg[j];
                         if ((s.Type & (SampleType.Impedance | SampleType.Disconnected)) == 0 && s.Time >= endWorkingMarkerTime)
                         {
                             totalAct += s.Value;
+                            numAvgAct++;
                         }
                     }
                     totalAct /= (double)numAvgAct;
@@ -258,7 +259,7 @@ namespace ObnoTec.Models.Channels
                 if ((emg[i].Type & (SampleType.MVC | SampleType.MarkerStart)) == (SampleType.MVC | SampleType.MarkerStart))
                 {
                     int indexOfEndOfWorkTrial = i;
-                    while (indexOfEndOfWorkTrial < emg.Length - 1 && (emg[indexOfEndOfWorkTrial].Type & SampleType.MVC) == SampleType.MVC)
+                    while (indexOfEndOfWorkTrial < emg.Length - 1 && (emg[indexOfEndOfWorkTrial + 1].Type & SampleType.MVC) == SampleType.MVC)
                         indexOfEndOfWorkTrial++;
                     double workingTime = emg[indexOfEndOfWorkTrial].Time - emg[i].Time;
                     int calcInterval = (workingTime < 2.9) ? 1 : 2;
