@@ -27,6 +27,8 @@ public class GraphLogicTests
         Assert.Equal(50, plain.Count);
         Assert.Same(data, LttbDownsampler.Downsample(data, 2000));
         Assert.Equal(new[] { data[0], data[999] }, LttbDownsampler.Downsample(data, 1));
+        data[700] = new Sample(data[700].Time, data[700].Value, SampleType.Rest | SampleType.Gap);
+        Assert.Contains(data[700], LttbDownsampler.Downsample(data, 50));   // a lone gap sample stays
     }
 
     [Fact]
@@ -38,6 +40,9 @@ public class GraphLogicTests
         var pattern = SkiaShaderExtensions.StimPatternBitmap(color);
         Assert.Equal(color, pattern.GetPixel(20, 0));
         Assert.NotEqual(color, pattern.GetPixel(100, 0));   // a grey stripe
+        for (byte n = 0; n < 12; n++)
+            SkiaShaderExtensions.StimPatternBitmap(new SKColor(n, 0, 0));
+        Assert.NotEqual(System.IntPtr.Zero, pattern.Handle);   // evicted from the cache, not disposed under its user
 
         using var buffer = new SkiaPathBuffer();
         using (buffer.Open())

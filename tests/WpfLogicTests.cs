@@ -42,6 +42,11 @@ public class WpfLogicTests
         var changes = new List<string>();
         shell.PropertyChanged += (s, e) => changes.Add(e.PropertyName);
 
+        var first = new Shell();
+        first.OpenScreen(a, false);  // a stackable screen as the shell's first
+        Assert.Same(a, first.ActiveScreen);
+        log.Clear();
+
         shell.OpenScreen(new Plain(), false);
         a.Parent = null;
         shell.ActiveScreen = a;      // a stackable screen over the plain one keeps it as parent

@@ -34,8 +34,8 @@ namespace ObnoTec
 
 			using (var canvas = new SKCanvas(bitmap))
 			{
-				var fill = new SKPaint { Color = color, Style = SKPaintStyle.Fill, IsAntialias = true };
-				var stroke = new SKPaint { Color = new SKColor(150, 150, 150, 180), Style = SKPaintStyle.Fill, IsAntialias = true };
+				using var fill = new SKPaint { Color = color, Style = SKPaintStyle.Fill, IsAntialias = true };
+				using var stroke = new SKPaint { Color = new SKColor(150, 150, 150, 180), Style = SKPaintStyle.Fill, IsAntialias = true };
 				canvas.Clear(color);
 				DrawStroke(canvas, stroke, 56);
 				DrawStroke(canvas, stroke, 306);
@@ -46,7 +46,7 @@ namespace ObnoTec
 			// Only cache a reasonable number of variants
 			if (bitmapCache.Count > 10)
 			{
-				foreach (var old in bitmapCache.Values) old?.Dispose();
+				// Evicted bitmaps may still be in their callers' hands: the finalizer frees them
 				bitmapCache.Clear();
 			}
 
@@ -57,7 +57,7 @@ namespace ObnoTec
 		private static void DrawStroke(SKCanvas canvas, SKPaint paint, int x)
 		{
 			int strokeWidth = 150;
-			var path = new SKPath();
+			using var path = new SKPath();
 			path.MoveTo(x - 1, -1);
 			path.LineTo(x + strokeWidth - 1, -1);
 			path.LineTo(x + 512 + 1 + strokeWidth, 513);

@@ -101,7 +101,7 @@ namespace SlimDX.Direct3D9
     public enum RenderState { CullMode = 22, AlphaBlendEnable = 27, SourceBlend = 19, DestinationBlend = 20, Lighting = 137 }
     public enum Cull { None = 1 }
     public enum Blend { SourceAlpha = 5, InverseSourceAlpha = 6 }
-    public enum SamplerState { AddressU = 1, AddressV = 2 }
+    public enum SamplerState { AddressU = 1, AddressV = 2, MagFilter = 5, MinFilter = 6 }
     public enum TextureFilter { Linear = 2 }
     public enum TextureAddress { Wrap = 1 }
     [Flags] public enum VertexFormat { None = 0, Position = 0x2, Diffuse = 0x40, Texture1 = 0x100 }

@@ -360,7 +360,7 @@ namespace ObnoTec.Controls
                     emgFill.AddLine(emgLastX, emgLastY, emgLastX, emgHeight);
                     // The fill keeps the colour's RGB but replaces its alpha with 0x64, so the
                     // area is translucent beneath the stroke queued next.
-                    actions.Add((g) => { var brush = GetBrush(0x64 << 24 | color & 0xFFFFFF); g.FillPath(brush, fill); });
+                    actions.Add((g) => { var brush = GetBrush(0x64 << 24 | color & 0xFFFFFF); g.FillPath(brush, fill); fill.Dispose(); });
                     // The queued action captured the current path objects, so fresh ones are
                     // allocated instead of clearing them. Clearing would empty the paths before
                     // the worker draws them.
@@ -371,7 +371,7 @@ namespace ObnoTec.Controls
                 var thickness = emgThickness;
                 // Round joins and caps smooth the corners between short segments. The thickness is
                 // copied to a local so a later EmgSetup does not change this run.
-                actions.Add((g) => { var pen = GetPen(color, thickness, true); g.DrawPath(pen, stroke); });
+                actions.Add((g) => { var pen = GetPen(color, thickness, true); g.DrawPath(pen, stroke); stroke.Dispose(); });
                 emgStroke = new GraphicsPath();
                 
                 emgClean = true;
@@ -574,6 +574,7 @@ namespace ObnoTec.Controls
                 lock (locker)
                 {
                     // Dispose buffers
+                    graphics?.Dispose();
                     graphics = null;
                     for (int i = 0; i < stimBrushes.Length; ++i)
                     {

@@ -598,6 +598,7 @@ namespace ObnoTec.Controls
         protected override void Dispose(bool disposing)
         {
             base.Dispose(disposing);
+            CompositionTarget.Rendering -= OnRendering;
 
             // OnRendering skips a null context, so setting it to null stops further presents and
             // redraws.

@@ -233,7 +233,7 @@ namespace ObnoTec.Controls
     {
       // A tolerance of 0.001 either side of a whole quotient absorbs floating-point error in
       // accumulated tick values, so for example 4.9999 / 5 still counts as dividing.
-      double x = (a / b) % 1;
+      double x = Math.Abs(a / b) % 1;
       return x < 0.001 || x > 0.999;
     }
   }

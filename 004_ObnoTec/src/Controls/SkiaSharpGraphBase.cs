@@ -195,6 +195,7 @@ namespace ObnoTec.Controls
             if (isInitialized)
             {
                 OnElementCreated(EventArgs.Empty);
+                InvalidateVisual(); // the GPU host shows nothing until it has drawn
 
                 if (pendingInitialRender)
                 {
@@ -225,6 +226,10 @@ namespace ObnoTec.Controls
             }
 
             OnElementDestroyed(EventArgs.Empty);
+
+            // A GPU render still pending will never paint: let the CPU element draw
+            renderRequested = false;
+            InvalidateVisual();
         }
 
         public sealed override UIElement Child
@@ -449,8 +454,6 @@ namespace ObnoTec.Controls
                 Loaded -= OnLoaded;
                 Unloaded -= OnUnloaded;
 
-                bool wasGpuRendering = useGpuRendering && gpuHost != null;
-
                 if (gpuHost != null)
                 {
                     gpuHost.PaintSurface -= OnPaintSurface;
@@ -465,11 +468,8 @@ namespace ObnoTec.Controls
                 {
                     skElement.PaintSurface -= OnPaintSurface;
 
-                    // Only fire OnElementDestroyed once (avoid double-fire after GPU dispose)
-                    if (!wasGpuRendering)
-                    {
-                        OnElementDestroyed(EventArgs.Empty);
-                    }
+                    // Fired here alone: the GPU host's SurfaceLost was unhooked before its dispose
+                    OnElementDestroyed(EventArgs.Empty);
 
                     skElement = null;
                 }

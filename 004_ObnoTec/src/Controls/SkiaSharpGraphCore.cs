@@ -142,7 +142,9 @@ namespace ObnoTec.Controls {
 		}
 
 		private void SkiaSharpGraph_Unloaded(object sender, RoutedEventArgs e) {
-			Dispose();
+			// Paints and buffers live until Dispose: a later Loaded draws with them again
+			ReleaseResources();
+			changed = true;
 		}
 
 		private void SkiaSharpGraph_ElementDestroyed(object sender, EventArgs e) {
@@ -605,6 +607,7 @@ namespace ObnoTec.Controls {
 				stimOutlinePaint?.Dispose();
 				for (var i = 0; i < 4; i++)
 					stimPaints[i]?.Dispose();
+				dotPaint?.Dispose();
 			}
 			base.Dispose(disposing);
 		}

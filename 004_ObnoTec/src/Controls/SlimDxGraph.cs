@@ -84,8 +84,8 @@ namespace ObnoTec.Controls
                 device.SetRenderState(RenderState.SourceBlend, Blend.SourceAlpha);
                 device.SetRenderState(RenderState.DestinationBlend, Blend.InverseSourceAlpha);
 
-                device.SetSamplerState(0, SamplerState.AddressU, TextureFilter.Linear);
-                device.SetSamplerState(0, SamplerState.AddressV, TextureFilter.Linear);
+                device.SetSamplerState(0, SamplerState.MinFilter, TextureFilter.Linear);
+                device.SetSamplerState(0, SamplerState.MagFilter, TextureFilter.Linear);
                 device.SetSamplerState(0, SamplerState.AddressU, TextureAddress.Wrap);
                 device.SetSamplerState(0, SamplerState.AddressV, TextureAddress.Wrap);
 

@@ -195,9 +195,9 @@ namespace ObnoTec.Framework
 		{
 			lock (bugWindowLocker)
 			{
-				// Does nothing if the window was never created; the field keeps the closed window.
-				if (bugWindow != null)
-					bugWindow.Close();
+				// Does nothing if the window was never created; a closed window cannot be shown again.
+				bugWindow?.Close();
+				bugWindow = null;
 			}
 		}
 	}

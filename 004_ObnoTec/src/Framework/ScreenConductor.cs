@@ -39,7 +39,7 @@ namespace ObnoTec.Framework
 					// asking it to close. The current screen is deactivated and cleared here, so
 					// it is not deactivated a second time below.
 					childScreen.Parent = _activeScreen;
-					_activeScreen.Deactivate();
+					_activeScreen?.Deactivate();
 					_activeScreen = null!;
 				}
 				else

@@ -17,7 +17,7 @@ namespace ObnoTec.Localization
 		{
 			// The result may be a string or a stream from the provider, or null for a blank key;
 			// brackets and tags are handled by TranslationManager.
-			return TranslationManager.Instance.Translate(value.ToString()!)!;
+			return TranslationManager.Instance.Translate(value?.ToString()!)!;
 		}
 
 		public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)

@@ -51,7 +51,7 @@ namespace ObnoTec.Controls.Graphs {
                     currType.HasFlag(SampleType.IsBackgroundPadding);
 
                 if (significantChange) {
-                    if (i > currentSegmentStart + 1) // Only add if segment has more than one point
+                    if (i > currentSegmentStart) // a lone sample is a segment too
                     {
                         transitions.Add(Tuple.Create(currentSegmentStart, i - 1));
                     }
@@ -60,7 +60,7 @@ namespace ObnoTec.Controls.Graphs {
             }
 
             // Add final segment
-            if (currentSegmentStart < data.Count - 1) {
+            if (currentSegmentStart <= data.Count - 1) {
                 transitions.Add(Tuple.Create(currentSegmentStart, data.Count - 1));
             }
 
@@ -137,7 +137,7 @@ namespace ObnoTec.Controls.Graphs {
                 double maxArea = -1.0;
                 int maxAreaIndex = rangeStart;
 
-                for (int j = rangeStart; j <= rangeEnd; ++j) {
+                for (int j = rangeStart; j < rangeEnd; ++j) {
                     double area = ComputeTriangleArea(a, data[j], c);
                     if (area > maxArea) {
                         maxArea = area;
@@ -178,7 +178,7 @@ namespace ObnoTec.Controls.Graphs {
         /// </summary>
         private static Sample ComputeAverage(IList<Sample> data, int start, int end) {
             if (start >= end || start >= data.Count)
-                return new Sample(0, 0, SampleType.None);
+                return data[Math.Min(start, data.Count) - 1]; // past the end: the last point
 
             double avgTime = 0;
             double avgValue = 0;
@@ -224,7 +224,7 @@ namespace ObnoTec.Controls.Graphs {
         public class DownsamplingStats {
             public int OriginalCount { get; set; }
             public int DownsampledCount { get; set; }
-            public double ReductionPercent => 100.0 * (1.0 - (double)DownsampledCount / OriginalCount);
+            public double ReductionPercent => OriginalCount == 0 ? 0 : 100.0 * (1.0 - (double)DownsampledCount / OriginalCount);
             public long ElapsedMilliseconds { get; set; }
 
             public override string ToString() {

@@ -119,7 +119,7 @@ namespace ObnoTec.Controls.Graphs {
                 if (dots && dotBuffer != null) {
                     GraphPoint graphPoint = new GraphPoint {
                         X = p1.X,
-                        Y = height - p1.Y,
+                        Y = p1.Y,
                         Value = y,
                         NonOffsetX = x * timeWidth
                     };
@@ -328,7 +328,7 @@ namespace ObnoTec.Controls.Graphs {
                 if (dots) {
                     GraphPoint graphPoint = new GraphPoint {
                         X = p1.X,
-                        Y = height - p1.Y,
+                        Y = p1.Y,
                         Value = y,
                         NonOffsetX = x * timeWidth
                     };
@@ -404,8 +404,8 @@ namespace ObnoTec.Controls.Graphs {
                 }
 
                 // Current line points
-                SKPoint p1 = new SKPoint(timeWidth * (x - offset), valueHeight * y);
-                SKPoint p2 = new SKPoint(timeWidth * (nextX - offset), valueHeight * nextY);
+                SKPoint p1 = new SKPoint(timeWidth * (x - offset), height - valueHeight * y);
+                SKPoint p2 = new SKPoint(timeWidth * (nextX - offset), height - valueHeight * nextY);
 
                 // Line rotate
                 SKPoint cd = new SKPoint(0, h);
@@ -434,7 +434,7 @@ namespace ObnoTec.Controls.Graphs {
             float height = (float)graph.ActualHeight;
             SKColor lineColor = SKColors.Black;
 
-            float timeWidth = (float)(width / graph.ScaleX);
+            float timeWidth = (float)(graph.ActualWidth / graph.ScaleX);
             float offset = (float)graph.Offset;
 
             // Iterate for each sample
@@ -467,7 +467,7 @@ namespace ObnoTec.Controls.Graphs {
             float width = (float)graph.ActualWidth + thickness;
             float height = (float)graph.ActualHeight;
 
-            float timeWidth = (float)(width / graph.ScaleX);
+            float timeWidth = (float)(graph.ActualWidth / graph.ScaleX);
             float valueHeight = (float)(height / graph.ScaleY);
             float offset = (float)currentOffset;
 
@@ -929,7 +929,7 @@ namespace ObnoTec.Controls.Graphs {
             }) {
                 float strWidth = textPaint.MeasureText(valueStr);
                 float textHeight = textPaint.TextSize;
-                double x = hp.NonOffsetX - strWidth / 2;
+                double x = hp.X - strWidth / 2;
                 float y = hp.Y - textHeight - 10;
 
                 // Constrain within graph bounds so it never gets clipped
