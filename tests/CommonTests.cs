@@ -166,7 +166,7 @@ public class CommonTests
         Assert.Equal("b:c", WebHelper.ParseKeyValue("a:b:c\r\nd:e")["a"]);
         var stream = new MemoryStream(new byte[] { 1, 2, 3 }) { Position = 2 };
         var copy = Task.Run(() => stream.ToByteArray());
-        Assert.True(copy.Wait(5000));                          // a stream read from the middle ended the loop never
+        Assert.True(copy.Wait(5000));                          // a stream read to its middle made the loop spin
         Assert.Equal(new byte[] { 1, 2, 3 }, copy.Result);
     }
 

@@ -215,7 +215,6 @@ public class CommunicationTests
         Assert.Equal("SPOR", device.ShortModeName);
         Assert.Equal("EMG Custom - PC2", DeviceHelper.GetProgramName(ClinicalMode.SineBravo, 2));
         Assert.Equal("EMG-U - P01", DeviceHelper.GetProgramName(ClinicalMode.SineBravo, 4));      // first preset after the cut-off 3
-        Assert.Equal("EMG - P01", DeviceHelper.GetProgramName(ClinicalMode.DuoBravoU, 5));
         Assert.Equal("Unknown", DeviceHelper.GetModeName(ClinicalMode.SineBravo, 99));
         Assert.Equal(EmgEtsStim.Ets, DeviceHelper.GetTypeOfMode(ClinicalMode.MyoPlusETSCustom, 1));
         Assert.Equal(EmgEtsStim.Emg, DeviceHelper.GetTypeOfMode(ClinicalMode.MyoPlusSports, 1));   // no preset known

@@ -1,6 +1,6 @@
 /*
- * Copies a seekable stream from its start into a new array sized from its Length, calling Read repeatedly because
- * one call may return fewer bytes than requested; a null stream gives null.
+ * Copies a seekable stream from its start into a new array sized from its Length, calling Read
+ * repeatedly because one call may return fewer bytes than requested; a null stream gives null.
  */
 using System.IO;
 

@@ -36,7 +36,11 @@ namespace ObnoTec.Communication
             return Task.CompletedTask;
         }
 
-        private static IEnumerable<(ulong, string)> GetAvailableCachedDevices(DateTime now) { lock (_cacheLock) return _deviceCache.Where(x => (now - _lastSeen[x.Key]).TotalSeconds < AvailableTimeout).Select(x => (x.Key, x.Value)).ToList(); }
+        private static IEnumerable<(ulong, string)> GetAvailableCachedDevices(DateTime now)
+        {
+            lock (_cacheLock)
+                return _deviceCache.Where(x => (now - _lastSeen[x.Key]).TotalSeconds < AvailableTimeout).Select(x => (x.Key, x.Value)).ToList();
+        }
 
         private static async Task ProcessDetectedDeviceAdvertisement()
         {

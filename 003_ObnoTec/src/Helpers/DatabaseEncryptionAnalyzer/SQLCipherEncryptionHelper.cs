@@ -64,12 +64,16 @@ namespace ObnoTec.Helpers.DatabaseEncryptionAnalyzer
                         {
                             cmd.CommandText = "SELECT sql FROM sqlite_master WHERE type IN ('index','view','trigger') AND sql IS NOT NULL";
                             using (var reader = cmd.ExecuteReader())
+                            {
                                 while (reader.Read())
+                                {
                                     using (var targetCmd = targetConnection.CreateCommand())
                                     {
                                         targetCmd.CommandText = reader.GetString(0);
                                         targetCmd.ExecuteNonQuery();
                                     }
+                                }
+                            }
                         }
 
                         targetConnection.Close();
