@@ -331,6 +331,13 @@ public class DataTests : IDisposable
         using (var encrypted = new Database(secure, "pw"))
             Assert.Equal(("Ann", 1L), (encrypted.QueryValue<string>("SELECT \"first name\" FROM extra"), encrypted.QueryValue<long>("SELECT COUNT(*) FROM sqlite_master WHERE name='extra_name'")));
         Assert.False(SQLCipherEncryptionHelper.VerifyEncryptedDatabase(secure, "other"));
+        using (var legacy = new System.Data.SQLite.SQLiteConnection($"Data Source={plain}"))
+        {
+            legacy.Open();
+            Assert.True(LegacySQLiteEncryptionHelper.DecryptDatabaseFile(legacy));
+        }
+        using (var copy = new Database(Path.ChangeExtension(plain, ".decrypted.db")))
+            Assert.Equal("Ann", copy.QueryValue<string>("SELECT \"first name\" FROM extra"));
 
         Assert.Equal("pw2", DatabaseMigrator.Migrate(plain, null, "pw2"));
         using var db = new Database(plain, "pw2");

@@ -85,6 +85,7 @@ namespace ObnoTec.Helpers.DatabaseEncryptionAnalyzer
         {
             if (connection == null || connection.State != System.Data.ConnectionState.Open)
                 throw new ArgumentException("Connection must be valid and open", nameof(connection));
+            outputPath = outputPath ?? Path.ChangeExtension(connection.FileName, ".decrypted.db");
 
             try
             {
