@@ -1,6 +1,8 @@
+using System;
+
 namespace ObnoTec.Models
 {
-	[global::System.Flags]
+	[Flags]
 	public enum SampleType : ushort
 	{
 		/// <summary>
@@ -34,20 +36,20 @@ namespace ObnoTec.Models
 		/// </summary>
 		LineBreak = 0x0010,
 
-		WorkLine = 0x0008 | ((ushort)Work),
+		WorkLine = Line | Work,
 		RestLine =
-			0x0008 | ((ushort)Rest),
+			Line | Rest,
 
 		EndLine =
-			0x0008 | 0x0020,
+			Line | End,
 		EndFinishLine =
-			0x0008 | 0x0040,
+			Line | Finish,
 		StartLine =
-			0x0008 | 0x0080,
+			Line | Start,
 
 		Artifact = 0x0100,
 		Ignore =
-			0x0004 | 0x0100,
+			Rega | Artifact,
 
 		// Names the other parts use for the flags above
 		Normal = None,

@@ -8,14 +8,14 @@ namespace ObnoTec.Common.Helpers
     {
         public static async Task<T> ExecuteWithTimeoutAsync<T>(
             Func<CancellationToken, Task<T>> taskFunc,
-            System.TimeSpan timeout,
+            TimeSpan timeout,
             bool runInTask = false)
         {
             using (var cts = new CancellationTokenSource())
             {
                 var task =
                     runInTask ?
-                    System.Threading.Tasks.Task.Run(() => taskFunc(cts.Token))
+                    Task.Run(() => taskFunc(cts.Token))
                     : taskFunc(cts.Token);
 
                 var timeoutTask = Task.Delay(timeout, cts.Token);
@@ -34,7 +34,7 @@ namespace ObnoTec.Common.Helpers
 
         public static async Task ExecuteWithTimeoutAsync(
             Func<CancellationToken, Task> taskFunc,
-            System.TimeSpan timeout,
+            TimeSpan timeout,
             bool runInTask = false)
         {
             using (var cts = new CancellationTokenSource())

@@ -1,10 +1,12 @@
+using System;
+
 namespace ObnoTec.Common.Attributes
 {
-	[global::System.AttributeUsage(
-		global::System.AttributeTargets.All,
+	[AttributeUsage(
+		AttributeTargets.All,
 		Inherited = false, AllowMultiple = false
 	)]
-	public sealed class ShowBluetoothIconAttribute : System.Attribute
+	public sealed class ShowBluetoothIconAttribute : Attribute
 	{
 		public ShowBluetoothIconAttribute()
 		{

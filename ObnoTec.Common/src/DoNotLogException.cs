@@ -11,6 +11,6 @@ namespace ObnoTec {
 
         public DoNotLogException(string message) : base(message) { }
 
-        public DoNotLogException(string message, Exception innnerException) : base(message, innnerException) { }
+        public DoNotLogException(string message, Exception innerException) : base(message, innerException) { }
     }
 }
