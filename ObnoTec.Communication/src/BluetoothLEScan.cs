@@ -77,8 +77,7 @@ namespace ObnoTec.Communication
                 {
                     if (_isBluetoothAvailable != true)
                     {
-                        var task = BluetoothAdapter.GetDefaultAsync().AsTask();
-                        var adapter = task.GetAwaiter().GetResult();
+                        var adapter = BluetoothAdapter.GetDefaultAsync().AsTask().GetAwaiter().GetResult();
                         if (adapter == null)
                             _isBluetoothAvailable = false;
                         else

@@ -172,14 +172,14 @@ namespace ObnoTec.Communication.Protocols
 
 		protected virtual void ReadStatsPacket34(DailyEntry entry, byte[] buffer)
 		{
-			entry.EmgTime = new TimeSpan(0, (int)buffer[7], (int)buffer[8]);
+			entry.EmgTime = new TimeSpan(0, buffer[7], buffer[8]);
 			entry.Channel1.ValidOnsets = buffer[9];
 			entry.Channel1.ValidReleases = buffer[10];
 		}
 
 		protected virtual void ReadStatsPacket35(DailyEntry entry, byte[] buffer)
 		{
-			entry.EtsTime = new TimeSpan(0, (int)buffer[7], (int)buffer[8]);
+			entry.EtsTime = new TimeSpan(0, buffer[7], buffer[8]);
 			entry.Channel1.Peak = 0.1 * ReadShort(buffer, 9, true);
 		}
 

@@ -151,7 +151,7 @@ public class Device : NotifyPropertyChanged {
 
             // The queue is created just before its first Enqueue, so by the time this division
             // runs it holds at least one sample and Count is not zero.
-            return (int)Math.Round((double)total / (double)_batteryPrecentages.Count);
+            return (int)Math.Round((double)total / _batteryPrecentages.Count);
         }
 
         set {
@@ -179,7 +179,7 @@ public class Device : NotifyPropertyChanged {
                 total += _batteryVoltages[i];
             }
 
-            return (int)Math.Round((double)total / (double)_batteryVoltages.Count);
+            return (int)Math.Round((double)total / _batteryVoltages.Count);
         }
 
         set {

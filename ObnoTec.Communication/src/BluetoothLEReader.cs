@@ -65,7 +65,7 @@ namespace ObnoTec.Communication
             this._gattService = service;
 
             _chaRcv_OnValueChanged = (sender, args) =>
-                     HandleRecieveFromDevice(sender, args);
+                     HandleReceiveFromDevice(sender, args);
 
             _chaRcv.ValueChanged += _chaRcv_OnValueChanged;
         }
@@ -249,9 +249,9 @@ namespace ObnoTec.Communication
         }
 
         #endregion
-        #region >>> HandleRecieveFromDevice
+        #region >>> HandleReceiveFromDevice
 
-        private async Task HandleRecieveFromDevice(GattCharacteristic sender, GattValueChangedEventArgs args)
+        private async Task HandleReceiveFromDevice(GattCharacteristic sender, GattValueChangedEventArgs args)
         {
             await _gattRcvSemaphore.WaitAsync(_cancellationToken).ConfigureAwait(false);
             try

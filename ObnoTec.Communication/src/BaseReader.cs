@@ -8,7 +8,7 @@ namespace ObnoTec.Communication
 		#region Interface: IConnection
 		public virtual Task<bool> CanReadAsync()
 		{
-			return Task.FromResult<bool>(true); ;
+			return Task.FromResult(true);
 		}
 
 		public virtual Task WriteBytesAsync(byte[] buffer, int offset, int count)
@@ -23,7 +23,7 @@ namespace ObnoTec.Communication
 
 		public virtual Task<bool> SwitchBaudRateAsync()
 		{
-			return Task.FromResult<bool>(false); ;
+			return Task.FromResult(false);
 		}
 		#endregion
 

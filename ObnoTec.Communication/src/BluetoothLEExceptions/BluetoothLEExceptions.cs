@@ -29,11 +29,6 @@ namespace ObnoTec.Communication.BluetoothLEExceptions
 
     public class BluetoothLENotificationException : BluetoothLEException
     {
-        public BluetoothLENotificationException(string message, Exception innerException = null) : base(message, innerException)
-        { 
-            InnerException = innerException;
-        }
-
-        public Exception InnerException { get; }
+        public BluetoothLENotificationException(string message, Exception innerException = null) : base(message, innerException) { }
     }
 }
