@@ -60,7 +60,7 @@ namespace ObnoTec.Models.Channels
                         count++;
                         emgIndex++;
                     }
-                    AverageDeviation = count == 0 ? 0.0 : (totalDeviation / (double)count);
+                    AverageDeviation = count == 0 ? 0.0 : (totalDeviation / count);
                 }
             }
         }

@@ -178,7 +178,7 @@ namespace ObnoTec.Models.Channels
                             numAvgAct++;
                         }
                     }
-                    totalAct /= (double)numAvgAct;
+                    totalAct /= numAvgAct;
                     double reqThreshold = totalAct * ONSET_THRESHOLD_PERCENT;
                     double releaseThreshold = totalAct * RELEASE_THRESHOLD_PERCENT;
                     for (int j = i; j < emg.Length && emg[j].Time < endWorkingMarkerTime; j++)
