@@ -369,8 +369,8 @@ namespace ObnoTec.Controls.Graphs {
                     float x1 = ((float)marker.StartTime.TotalSeconds - offset) * adjWidth;
                     float x2 = ((float)marker.EndTime.TotalSeconds - offset) * adjWidth;
 
-                    int color = marker.Type == GraphMarkerType.RestPeriod ? unchecked((int)0xFFFFA500) : unchecked((int)0xFFA5A5A5);
-                    var transparentColor = marker.Type == GraphMarkerType.RestPeriod ? 0x55FFA500 : 0x55A5A5A5;
+                    int color = marker.Type == GraphMarkerType.RestPeriod ? GraphBaseControl.markerFg : GraphBaseControl.artifactFg;
+                    var transparentColor = marker.Type == GraphMarkerType.RestPeriod ? GraphBaseControl.markerBg : GraphBaseControl.artifactBg;
 
                     // Draw color bar in header area (if enabled)
                     if (markerHeaders)
@@ -403,8 +403,8 @@ namespace ObnoTec.Controls.Graphs {
                     float x2 = (float)((currentEnd - offset) * adjWidth);
                     float w = x2 - x1;
 
-                    int color = markerType == GraphMarkerType.RestPeriod ? unchecked((int)0xFFFFA500) : unchecked((int)0xFFA5A5A5);
-                    var transparentColor = markerType == GraphMarkerType.RestPeriod ? 0x55FFA500 : 0x55A5A5A5;
+                    int color = markerType == GraphMarkerType.RestPeriod ? GraphBaseControl.markerFg : GraphBaseControl.artifactFg;
+                    var transparentColor = markerType == GraphMarkerType.RestPeriod ? GraphBaseControl.markerBg : GraphBaseControl.artifactBg;
 
                     if (markerHeaders)
                         DrawingVertexBufferExtensions.AddRectangle(buffer, x1, posY, w, markerMarkerHeight + 1, color);

@@ -72,12 +72,12 @@ namespace ObnoTec.Controls
       RaiseEvent(new DeviceEventArgs(null, MakeSecondaryEvent) { Device_ = (sender as Control).Tag });
     }
 
-    private void pin_KeyUp_1(object sender, KeyEventArgs e)
+    private void Pin_KeyUp(object sender, KeyEventArgs e)
     {
       // UpdateSource pushes the typed PIN into its binding before Connect is raised. A TextBox
       // Text binding by default updates only on focus loss, and pressing Enter does not move
       // focus.
-      if (e.Key == System.Windows.Input.Key.Return)
+      if (e.Key == Key.Return)
       {
         (sender as TextBox).GetBindingExpression(TextBox.TextProperty).UpdateSource();
         RaiseEvent(new DeviceEventArgs(null, ConnectEvent) { Device_ = (sender as Control).Tag });

@@ -645,12 +645,12 @@ namespace ObnoTec.Controls.Graphs {
                     float RectWidth = fx2 - fx1;
 
                     SKColor borderColor = marker.Type == GraphMarkerType.Highlight ?
-                        SkiaPathExtensions.ToSKColor(unchecked((int)0xFFFFA500)) : // Orange
-                        SkiaPathExtensions.ToSKColor(unchecked((int)0xFFA5A5A5));  // Grey
+                        SkiaPathExtensions.ToSKColor(GraphBaseControl.markerFg) : // Orange
+                        SkiaPathExtensions.ToSKColor(GraphBaseControl.artifactFg);  // Grey
 
                     SKColor fillColor = marker.Type == GraphMarkerType.Highlight ?
-                        SkiaPathExtensions.ToSKColor(unchecked((int)0x55FFA500)) : // Faint Orange
-                        SkiaPathExtensions.ToSKColor(unchecked((int)0x55A5A5A5));  // Faint Grey
+                        SkiaPathExtensions.ToSKColor(GraphBaseControl.markerBg) : // Faint Orange
+                        SkiaPathExtensions.ToSKColor(GraphBaseControl.artifactBg);  // Faint Grey
 
                     // Fill Rectangles
                     if (markerHeaders) buffer.AddRectangle(fx1, 0, RectWidth, markerHeight + 1, borderColor);
@@ -678,12 +678,12 @@ namespace ObnoTec.Controls.Graphs {
                     float pendingWidth = fx2 - fx1;
 
                     SKColor borderColor = markerType == GraphMarkerType.Highlight ?
-                        SkiaPathExtensions.ToSKColor(unchecked((int)0xFFFFA500)) :
-                        SkiaPathExtensions.ToSKColor(unchecked((int)0xFFA5A5A5));
+                        SkiaPathExtensions.ToSKColor(GraphBaseControl.markerFg) :
+                        SkiaPathExtensions.ToSKColor(GraphBaseControl.artifactFg);
 
                     SKColor fillColor = markerType == GraphMarkerType.Highlight ?
-                        SkiaPathExtensions.ToSKColor(unchecked((int)0x55FFA500)) :
-                        SkiaPathExtensions.ToSKColor(unchecked((int)0x55A5A5A5));
+                        SkiaPathExtensions.ToSKColor(GraphBaseControl.markerBg) :
+                        SkiaPathExtensions.ToSKColor(GraphBaseControl.artifactBg);
 
                     if (markerHeaders) buffer.AddRectangle(fx1, 0, pendingWidth, markerHeight + 1, borderColor);
                     buffer.AddRectangle(fx1, 0, pendingWidth, height + 1, fillColor);

@@ -78,12 +78,12 @@ namespace ObnoTec.Framework
             // is invoked with no arguments.
             _hasParameter = execute.GetParameters().Length == 1;
 
-            var model1 = _model as INotifyPropertyChanged;
-            if (model1 != null && _canExecute != null)
+            var notifyingModel = _model as INotifyPropertyChanged;
+            if (notifyingModel != null && _canExecute != null)
             {
                 // Only a model that raises PropertyChanged and has a guard property can signal
                 // changes; otherwise CanExecuteChanged is never raised.
-                model1.PropertyChanged += (s, e) =>
+                notifyingModel.PropertyChanged += (s, e) =>
                 {
                     if (e.PropertyName == _canExecute.Name)
                         if (CanExecuteChanged != null)

@@ -1,5 +1,5 @@
+using System.Diagnostics;
 using System.Windows;
-using ProcessStart = System.Diagnostics.Process;
 
 namespace ObnoTecServer
 {
@@ -7,7 +7,7 @@ namespace ObnoTecServer
 	{
 		public static void RestartApplication()
 		{
-			ProcessStart.Start(System.Environment.ProcessPath);
+			Process.Start(System.Environment.ProcessPath);
 			System.Threading.Thread.Sleep(1000);
 			Application.Current.Shutdown();
 		}

@@ -57,11 +57,11 @@ namespace ObnoTec.Controls
       RaiseEvent(new DeviceEventArgs(device, ConnectEvent));
     }
 
-    private void pin_KeyUp_1(object sender, KeyEventArgs e)
+    private void Pin_KeyUp(object sender, KeyEventArgs e)
     {
       // The binding is updated first so the entered PIN reaches its source before listeners handle
       // Connect, since Enter does not trigger the default lost-focus update.
-      if (e.Key == System.Windows.Input.Key.Return)
+      if (e.Key == Key.Return)
       {
         (sender as TextBox).GetBindingExpression(TextBox.TextProperty).UpdateSource();
         IDevice device = (sender as Control).Tag as IDevice;
